@@ -1,0 +1,29 @@
+namespace WelroRo.Client.Storage;
+
+/// <summary>
+/// The database key as cleartext in <c>dbkey.bin</c> inside the profile directory.
+/// </summary>
+public sealed class PlainFileKeyCache : IKeyCache
+{
+	private readonly string _dir;
+
+	private readonly string _path;
+
+	public PlainFileKeyCache(string profileDir)
+	{
+		_dir = profileDir;
+		_path = Path.Combine(_dir, "dbkey.bin");
+	}
+
+	/// <summary>
+	/// A missing file gives null. An empty file gives an empty array, not null.
+	/// </summary>
+	public byte[]? Load() => File.Exists(_path) ? File.ReadAllBytes(_path) : null;
+
+	public void Store(byte[] key)
+	{
+		Directory.CreateDirectory(_dir);
+		// The key is written as raw bytes with no encryption and replaces any earlier file.
+		File.WriteAllBytes(_path, key);
+	}
+}
