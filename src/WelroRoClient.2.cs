@@ -52,7 +52,7 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
         SentMessage message;
 
         // Nothing went out, so nothing is sent: the returned SentMessage is built here and reports
-        // a queued status, no links and zero one-time entries.
+        // a queued status, no file, and none of its one recipient reached.
         if (stillLocal)
         {
             _pendingMessages.Remove(entry.Id);
@@ -60,10 +60,10 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
                 c,
                 "(not sent yet: removed from the outbox)",
                 entry.Ts,
-                AppearsOnLinks: false,
+                false,
                 SendStatus.QueuedRecipientOffline,
-                OtcEntriesRemaining: 0,
-                OtcCapSize: 1);
+                0,
+                1);
         }
         else
         {
@@ -383,7 +383,7 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
 
             // Our own messages show our nickname, or an empty string; an incoming hit without a
             // sender falls back to the conversation's contact id.
-            string authorName = entry.Direction == Direction.Out
+            string authorName = entry.Direction == MessageDirection.Sent
                 ? _identity!.Nickname ?? ""
                 : DisplayNameOf(summary.Conversation,
                     entry.From ?? summary.Conversation.ContactId ?? "");
@@ -546,7 +546,7 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
 
     /// <summary>Device sync requests, with the time they were seen.
     /// </summary>
-    private readonly List<(DeviceSyncRequest request, DateTime seenUtc)>
+    private readonly List<(DeviceSyncRequest Request, DateTime At)>
         _syncIn = [];
 
     /// <summary>Devices this device has said it supersedes.</summary>

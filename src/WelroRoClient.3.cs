@@ -345,7 +345,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         {
             From = _identity.DiscoveryId,
             To = to.DiscoveryId,
-            Crypto = (int)CryptoMode.PublicKey,
+            Crypto = RelayPool.Crypto.Post,
             Msg = msg,
             Ts = ts
         };
@@ -371,7 +371,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         {
             From = _identity.DiscoveryId,
             To = to.DiscoveryId,
-            Crypto = (int)CryptoMode.Group,
+            Crypto = RelayPool.Crypto.Group,
             Msg = sealedMsg,
             Ts = ts,
         };
@@ -592,7 +592,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
     /// remembered (a file keeps <c>[file] ...</c> rather than its descriptor).
     /// </summary>
     private async Task<SentMessage> SendLetterAsync(Conversation to, string type, string text,
-        string? replyToId, long? ts, string? historyText)
+        string? replyToId, long? ts, string? historyText = null)
     {
         string peer = to.ContactId;
         var contact = _confirmedContacts.FindById(peer)
@@ -612,7 +612,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         {
             From = _identity.DiscoveryId,
             To = peer,
-            Crypto = (int)CryptoMode.PublicKey,
+            Crypto = RelayPool.Crypto.Post,
             Msg = sealed_,
             Ts = sendTs,
             ReplyTo = replyToId

@@ -25,7 +25,7 @@ public sealed partial class WelroRoClient
         if (recipientKey is null) return false;
         var ts = NextTs();
         var crypto = MessageCrypto.Encrypt(_identity.DiscoveryId, to, type, payload, ts, Convert.FromBase64String(recipientKey), _identity.SigningPrivateKey);
-        var envelope = new Envelope { From = _identity.DiscoveryId, To = to, Crypto = CryptoVersion.XChaChaEd25519, Msg = crypto, Ts = ts };
+        var envelope = new Envelope { From = _identity.DiscoveryId, To = to, Crypto = RelayPool.Crypto.Post, Msg = crypto, Ts = ts };
         var result = await _relay.SendAsync(CandidatesFor(to), envelope);
         // Only attachment requests leave a waiting flag, and only on relays that answered while
         // the recipient was not reached.
@@ -41,7 +41,7 @@ public sealed partial class WelroRoClient
             // The copy is encrypted to our own key and carries the first recipient in origTo, so
             // other devices can file it under the right chat.
             var cryptoJson = MessageCrypto.Encrypt(_identity.DiscoveryId, _identity.DiscoveryId, "message", text, ts, _identity.EncryptionPublicKey, _identity.SigningPrivateKey, origTo: origTo);
-            var envelope = new Envelope { From = _identity.DiscoveryId, To = _identity.DiscoveryId, Crypto = CryptoVersion.XChaChaEd25519, Msg = cryptoJson, Ts = ts, ReplyTo = replyToId };
+            var envelope = new Envelope { From = _identity.DiscoveryId, To = _identity.DiscoveryId, Crypto = RelayPool.Crypto.Post, Msg = cryptoJson, Ts = ts, ReplyTo = replyToId };
             await _relay.SendOnAsync(viaUrl, envelope);
         }
         catch (Exception ex) { RaiseNotice($"[!] Self-sync copy to another device failed: {ex.Message}"); }
@@ -114,7 +114,7 @@ public sealed partial class WelroRoClient
 
             // Each attempt encrypts again but keeps the letter's first timestamp.
             var cryptoJson = MessageCrypto.Encrypt(_identity.DiscoveryId, pm.To, pm.Type, pm.Text, pm.Ts, recipientKey, _identity.SigningPrivateKey);
-            var envelope = new Envelope { From = _identity.DiscoveryId, To = pm.To, Crypto = CryptoVersion.XChaChaEd25519, Msg = cryptoJson, Ts = pm.Ts, ReplyTo = pm.ReplyToId };
+            var envelope = new Envelope { From = _identity.DiscoveryId, To = pm.To, Crypto = RelayPool.Crypto.Post, Msg = cryptoJson, Ts = pm.Ts, ReplyTo = pm.ReplyToId };
             var result = await _relay.SendAsync(candidates, envelope);
             _pendingMessages.TouchLastAttempt(pm.Id);
             if (result.Delivered)
@@ -438,5 +438,103 @@ public sealed partial class WelroRoClient
             return bundle.Length == 64 && Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bundle)).ToLowerInvariant() == c.DiscoveryId;
         }
         catch (FormatException) { return false; }
+    }
+
+    /// <summary>Refuses phrases that are not this identity's.</summary>
+    private void CheckPhrasesAreMine(string phrase1, string phrase2, string phrase3)
+    {
+        UserIdentity mine;
+        try { mine = IdentityService.Derive(phrase1, phrase2, phrase3); }
+        catch (ArgumentException ex) { throw new ClientException(ex.Message, "migrate_bad_phrases"); }
+        if (mine.DiscoveryId != _identity.DiscoveryId)
+            throw new ClientException("These are not the phrases of this identity.", "migrate_wrong_phrases");
+    }
+
+    /// <summary>
+    /// A move notice, verified with the revocation key pinned for the sender and with the new
+    /// card's id against its keys. A contact's notice waits for the user (or is applied at once
+    /// with <see cref="AutoAcceptMigration"/>); a group member who is no contact is only
+    /// excluded from the groups this user moderates, with <see cref="AutoExcludeMigrated"/>.
+    /// </summary>
+    private async Task HandleMovedAsync(string from, string payload, bool fromContact)
+    {
+        var op = System.Text.Json.JsonSerializer.Deserialize<MovedOp>(payload)
+            ?? throw new FormatException("empty notice");
+        var pinned = _pins.Find(from);
+        if (op.OldId != from || pinned is null
+            || !Primitives.Ed25519Verify(Convert.FromBase64String(pinned),
+                MovedSigned(from, op.NewCard.DiscoveryId, op.Ts), Convert.FromBase64String(op.Sig)))
+        {
+            RaiseNotice($"[!] Migration notice from {from} does not verify against the pinned revocation key — dropped.");
+            return;
+        }
+        if (!CardIdMatchesKeys(op.NewCard))
+        {
+            RaiseNotice($"[!] Migration notice from {from} names an id that does not match its keys — dropped.");
+            return;
+        }
+        if (!fromContact)
+        {
+            await ExcludeMigratedAsync(from);
+            return;
+        }
+        var notice = new MigrationNotice { OldId = from, NewCard = op.NewCard, Ts = op.Ts };
+        Notices.RemoveAll(n => n.OldId == from);
+        Notices.Add(notice);
+        SaveNotices();
+        if (AutoAcceptMigration) await AcceptMigrationAsync(from);
+        else MigrationRequested?.Invoke(notice);
+    }
+
+    /// <summary>
+    /// Takes a contact's pending move: the new identity becomes a confirmed contact (with the old
+    /// one's local name and aliases) and the old one is marked as moved to it.
+    /// </summary>
+    public async Task<Contact> AcceptMigrationAsync(string oldId)
+    {
+        var notice = Notices.FirstOrDefault(n => n.OldId == oldId && n.State == "pending")
+            ?? throw new ClientException("No pending migration notice for this contact.", "migrate_no_notice");
+        var old = _confirmedContacts.FindById(oldId);
+        var card = notice.NewCard;
+        if (!string.IsNullOrEmpty(card.RevocationPublicKey)) _pins.TryPin(card.DiscoveryId, card.RevocationPublicKey);
+        var fresh = new Contact
+        {
+            DiscoveryId = card.DiscoveryId, Nickname = card.Nickname, Photo = card.Photo, Description = card.Description,
+            EncryptionPublicKey = card.EncryptionPublicKey, SigningPublicKey = card.SigningPublicKey,
+            Servers = card.Servers, ConfirmedAt = DateTime.UtcNow, LocalName = old?.LocalName,
+        };
+        _confirmedContacts.Upsert(fresh);
+        if (old is not null)
+        {
+            old.MovedTo = card.DiscoveryId;
+            old.MovedAt = DateTime.UtcNow;
+            _confirmedContacts.Upsert(old);
+            _pendingMessages.RemoveFor(oldId);
+        }
+        foreach (var alias in _aliases.All.Where(a => a.Value == oldId).ToList())
+            _aliases.Set(alias.Key, card.DiscoveryId);
+        notice.State = "accepted";
+        SaveNotices();
+        await ExcludeMigratedAsync(oldId);
+        ContactConfirmed?.Invoke(fresh);
+        return fresh;
+    }
+
+    /// <summary>Keeps things as they were: the notice is only marked declined.</summary>
+    public void DeclineMigration(string oldId)
+    {
+        var notice = Notices.FirstOrDefault(n => n.OldId == oldId && n.State == "pending")
+            ?? throw new ClientException("No pending migration notice for this contact.", "migrate_no_notice");
+        notice.State = "declined";
+        SaveNotices();
+    }
+
+    /// <summary>With <see cref="AutoExcludeMigrated"/>, the old id leaves the groups this user moderates.</summary>
+    private async Task ExcludeMigratedAsync(string oldId)
+    {
+        if (!AutoExcludeMigrated) return;
+        foreach (var g in _groups.Store.All.Where(g => g.Active && g.State.Moderators.Contains(_identity.DiscoveryId)
+                                                        && _groups.IsMember(g.GroupId, oldId)))
+            await _groups.ExcludeAsync(g, oldId);
     }
 }

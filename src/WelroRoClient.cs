@@ -51,7 +51,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
     private const string TypeSyncData = "device_sync_data";
     public const int SyncCodeTries = 3;
     private const int SyncPartBytes = 150000;
-    private (DeviceSyncRequest, DateTime, bool)? _syncOut;
+    private (DeviceSyncRequest Request, DateTime At, bool Sent)? _syncOut;
 
     public const int MaxTextLength = 8000;
     private const int MaxIncomingTextLength = 32000;
@@ -630,16 +630,16 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
 
     /// <summary>Sends a JSON message op (edit/retract/react) to a conversation, one-to-one or to a group.</summary>
     private async Task<SentMessage> SendChangeAsync(
-        Conversation c, string type, MessageOp op, long? ts, string label)
+        Conversation c, string type, MessageOp op, long? ts = null, string notificationText = "")
     {
         var payload = JsonSerializer.Serialize(op);
         if (c.Group is not null)
         {
             var result = await _groups.SendAsync(c.Group, payload, type, ts);
-            return new SentMessage(c, label, result.Ts, false, SendStatus.Delivered, result.Delivered, result.Recipients);
+            return new SentMessage(c, notificationText, result.Ts, false, SendStatus.Delivered, result.Delivered, result.Recipients);
         }
-        // The returned text is the label, not the JSON payload.
-        return await SendLetterAsync(c, type, payload, null, ts) with { Text = label };
+        // The returned text is the notification text, not the JSON payload.
+        return await SendLetterAsync(c, type, payload, null, ts) with { Text = notificationText };
     }
 
     /// <summary>
@@ -654,7 +654,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         if (text.Length == 0) throw new ClientException("The new text is empty.", "msg_text_empty");
         CheckTextLength(text);
         // Deleted messages can't be edited.
-        if (e.State != ReactionState.Active)
+        if (e.State != MessageState.Normal)
             throw new ClientException($"#{index} was deleted.", "msg_deleted", index);
         if (IsFileMessage(e))
             throw new ClientException("Only a text message can be edited.", "msg_only_text_edit");

@@ -1,5 +1,3 @@
-using WelroRo.Client.Core;
-
 namespace WelroRo.Client.History;
 
 /// <summary>

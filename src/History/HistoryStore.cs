@@ -168,7 +168,7 @@ public class HistoryStore
         return _db.Execute(
             "UPDATE messages SET text = '', state = $s, edited_ts = NULL WHERE conv = $c AND id = $i " +
             "AND state IN (0, 3, 4)",
-            ("$s", (int)MessageState.RetractedAll), ("$c", conversation), ("$i", id)) > 0;
+            ("$s", (int)MessageState.Retracted), ("$c", conversation), ("$i", id)) > 0;
     }
 
     /// <summary>
@@ -179,7 +179,7 @@ public class HistoryStore
     public bool DeleteForMe(string conversation, string id) => _db.Execute(
         "UPDATE messages SET text = '', state = $s, edited_ts = NULL WHERE conv = $c AND id = $i " +
         "AND state <> 1",
-        ("$s", (int)MessageState.DeletedMe), ("$c", conversation), ("$i", id)) > 0;
+        ("$s", (int)MessageState.DeletedForMe), ("$c", conversation), ("$i", id)) > 0;
 
     /// <summary>
     /// Marks a row's file as deleted: the row itself stays visible. Only a

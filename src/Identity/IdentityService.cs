@@ -41,7 +41,7 @@ public static class IdentityService
     public static bool IsPhraseValid(string phrase) =>
         !string.IsNullOrEmpty(phrase) && phrase.Trim().Length >= MinPhraseLength;
     public static UserIdentity Derive(string phrase1, string phrase2, string phrase3,
-        string nickname, KdfCost? cost = null)
+        string? nickname = null, KdfCost? cost = null)
     {
         // A null cost falls back to Current. Identities derived under different costs do not
         // match.

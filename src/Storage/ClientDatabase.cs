@@ -32,7 +32,7 @@ public sealed class ClientDatabase : IDisposable
 	/// wrong key fails there with one clear error instead of leaking
 	/// NotADatabase exceptions out of every later query.
 	/// </summary>
-	public static ClientDatabase Open(string profileDir, byte[]? key)
+	public static ClientDatabase Open(string profileDir, byte[]? key = null)
 	{
 		Directory.CreateDirectory(profileDir);
 		// Pooling off: key/rekey act on the connection handle itself.
