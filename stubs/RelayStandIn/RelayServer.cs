@@ -100,7 +100,7 @@ public sealed class RelayServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         foreach (var c in _conns.Keys)
-            c.Ws.Abort();
+            try { c.Ws.Abort(); } catch (ObjectDisposedException) { }
         await _app.StopAsync();
         await _app.DisposeAsync();
     }
