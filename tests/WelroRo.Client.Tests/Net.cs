@@ -67,11 +67,18 @@ public sealed class Net : IAsyncDisposable
     public static async Task Until(Func<bool> condition, int seconds = 15)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!Holds(condition))
         {
             if (DateTime.UtcNow > end) throw new TimeoutException("condition not met in time");
             await Task.Delay(50);
         }
+    }
+
+    /// <summary>The library's lists are read here while its receive loop may change them: a read that collides counts as not yet.</summary>
+    private static bool Holds(Func<bool> condition)
+    {
+        try { return condition(); }
+        catch (InvalidOperationException) { return false; }
     }
 
     public async Task Forget(WelroRoClient client)
