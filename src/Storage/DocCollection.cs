@@ -6,9 +6,9 @@ namespace WelroRo.Client.Storage;
 /// One named list of JSON documents keyed by a stored property, ordered by the
 /// position each document was given at the last <see cref="Save"/>. The write
 /// is a transactional diff against what was last read or flushed — unchanged
-/// rows are not rewritten, removed ones are deleted, new ones inserted. A
-/// collection is expected to have a single writer at a time; concurrent
-/// Save calls would both diff from the same stale baseline.
+/// rows are not rewritten, removed ones are deleted, new ones inserted. Saves
+/// run one at a time, each from a copy of the documents, so the receive loop
+/// and a caller may both change and save the same store.
 /// </summary>
 public sealed class DocCollection<T>
 {
@@ -43,13 +43,14 @@ public sealed class DocCollection<T>
 	}
 
 	/// <summary>Writes the collection as exactly these documents, in this order.</summary>
+	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 	public void Save(IEnumerable<T> items)
 	{
 		var next = new Dictionary<string, (string Json, int Pos)>();
 		int pos = 0;
 		// Duplicate keys keep the last item's JSON, but each duplicate still uses up a position,
 		// so positions can have gaps.
-		foreach (var item in items)
+		foreach (var item in items.ToArray())
 			next[_key(item)] = (JsonSerializer.Serialize(item), pos++);
 
 		// A row is rewritten when its JSON or its position changed. Inserting one item at the
