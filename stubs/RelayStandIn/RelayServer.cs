@@ -182,7 +182,7 @@ public sealed class RelayServer : IAsyncDisposable
         {
             while (conn.Ws.State == WebSocketState.Open)
             {
-                var text = await ReceiveAsync(conn.Ws);
+                var text = await ReceiveAsync(conn.Ws, _app.Lifetime.ApplicationStopping);
                 if (text is null) break;
                 JsonObject msg;
                 try { msg = JsonNode.Parse(text) as JsonObject ?? throw new JsonException(); }
@@ -316,14 +316,14 @@ public sealed class RelayServer : IAsyncDisposable
         finally { conn.SendLock.Release(); }
     }
 
-    private static async Task<string?> ReceiveAsync(WebSocket ws)
+    private static async Task<string?> ReceiveAsync(WebSocket ws, CancellationToken stopping)
     {
         var buffer = new byte[16384];
         using var stream = new MemoryStream();
         WebSocketReceiveResult result;
         do
         {
-            result = await ws.ReceiveAsync(buffer, CancellationToken.None);
+            result = await ws.ReceiveAsync(buffer, stopping);
             if (result.MessageType == WebSocketMessageType.Close) return null;
             stream.Write(buffer, 0, result.Count);
         } while (!result.EndOfMessage);

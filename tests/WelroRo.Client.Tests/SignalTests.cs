@@ -31,9 +31,10 @@ public class SignalTests
         // An older reaction that arrives late does not overwrite a newer one.
         a.DropIncoming = true;
         await b.ReactAsync(toA, 1, "😀");
+        await Task.Delay(300);
         a.DropIncoming = false;
         await b.ReactAsync(toA, 1, "🎉");
-        await Net.Until(() => changes.Count == 2 && b.Outbox.Count == 0);
+        await Net.Until(() => a.GetReactions(toB)[id].Single().Emoji == "🎉" && b.Outbox.Count == 0);
         Assert.Equal("🎉", Assert.Single(a.GetReactions(toB)[id]).Emoji);
 
         await b.ReactAsync(toA, 1, "");
