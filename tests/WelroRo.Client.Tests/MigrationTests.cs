@@ -20,6 +20,7 @@ public class MigrationTests
         await Net.BefriendAsync(a, b);
         await Net.BefriendAsync(a, c);
         c.AutoAcceptMigration = true;
+        var cats = await c.CreateGroupAsync("cats", ["ann"]);
         var requested = new List<MigrationNotice>();
         b.MigrationRequested += n => { lock (requested) requested.Add(n); };
         string oldId = a.Identity!.DiscoveryId;
@@ -31,8 +32,10 @@ public class MigrationTests
         Assert.Equal((2, 2, 0), (result.Recipients, result.Delivered, result.Queued));
         Assert.Equal(result.NewId, a.OutgoingMigrationId);
 
-        await Net.Until(() => requested.Count == 1 && c.FindContact(result.NewId) is not null);
+        await Net.Until(() => requested.Count == 1 && !c.Groups.IsMember(cats.GroupId, oldId));
         Assert.Equal(oldId, Assert.Single(b.PendingMigrations).OldId);
+        // Taken at once: the new identity is a contact, the old one moved and out of the groups Cat moderates.
+        Assert.NotNull(c.FindContact(result.NewId));
         Assert.Equal(result.NewId, c.RequireContact(oldId).MovedTo);
 
         b.DeclineMigration(oldId);

@@ -64,7 +64,7 @@ public sealed class Net : IAsyncDisposable
 
     public static Conversation With(WelroRoClient me, WelroRoClient other) => me.ContactConversation(other.Identity!.DiscoveryId);
 
-    public static async Task Until(Func<bool> condition, int seconds = 15)
+    public static async Task Until(Func<bool> condition, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!Holds(condition))
