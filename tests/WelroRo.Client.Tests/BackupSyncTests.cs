@@ -10,11 +10,7 @@ public class BackupSyncTests
     public async Task A_backup_restores_into_a_fresh_profile_of_the_same_identity()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        var c = await net.ClientAsync("cat");
-        await Net.BefriendAsync(a, b);
-        await Net.BefriendAsync(a, c);
+        var (a, b, c) = await net.TrioAsync();
         a.SetAlias("bobby", b.Identity!.DiscoveryId);
         a.SetDescription("saved in the backup");
         await a.SendAsync(Net.With(a, b), "remember me");

@@ -79,9 +79,7 @@ public class ContactTests
     public async Task Contacts_are_found_renamed_verified_and_archived()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var bId = b.Identity!.DiscoveryId;
 
         var bob = a.RequireContact("BOB");
@@ -120,9 +118,7 @@ public class ContactTests
     public async Task The_profile_is_set_and_published_to_contacts()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var dir = net.Dir("pictures");
         Directory.CreateDirectory(dir);
         byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13];

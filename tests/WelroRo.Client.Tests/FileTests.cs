@@ -69,9 +69,7 @@ public class FileTests
     public async Task The_transfer_policy_holds_a_download_until_allowed()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var toA = Net.With(b, a);
         await a.UploadAsync(Net.With(a, b), MakeFile(net, "one.bin", 5000));
         await a.UploadAsync(Net.With(a, b), MakeFile(net, "two.bin", 6000));
@@ -95,9 +93,7 @@ public class FileTests
     public async Task Files_that_cannot_be_sent_are_refused()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var toB = Net.With(a, b);
         Assert.Equal("file_empty",
             (await Assert.ThrowsAsync<CodedInvalidOperationException>(() => a.UploadAsync(toB, MakeFile(net, "empty", 0)))).Code);

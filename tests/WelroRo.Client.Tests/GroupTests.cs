@@ -10,11 +10,7 @@ public class GroupTests
     private static async Task<(Net, WelroRoClient, WelroRoClient, WelroRoClient, GroupRecord)> TrioAsync()
     {
         var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        var c = await net.ClientAsync("cat");
-        await Net.BefriendAsync(a, b);
-        await Net.BefriendAsync(a, c);
+        var (a, b, c) = await net.TrioAsync();
         var g = await a.CreateGroupAsync("friends", ["bob", "cat"]);
         await Net.Until(() => b.Groups.Store.Invites.Count == 1 && c.Groups.Store.Invites.Count == 1);
         await b.Groups.AcceptInviteAsync(g.GroupId);

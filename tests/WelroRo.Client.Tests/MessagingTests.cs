@@ -7,9 +7,7 @@ public class MessagingTests
     private static async Task<(Net, WelroRoClient, WelroRoClient)> PairAsync()
     {
         var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         return (net, a, b);
     }
 

@@ -14,11 +14,7 @@ public class MigrationTests
     public async Task A_contact_accepts_or_declines_a_move()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        var c = await net.ClientAsync("cat");
-        await Net.BefriendAsync(a, b);
-        await Net.BefriendAsync(a, c);
+        var (a, b, c) = await net.TrioAsync();
         c.AutoAcceptMigration = true;
         var cats = await c.CreateGroupAsync("cats", ["ann"]);
         var requested = new List<MigrationNotice>();
@@ -55,9 +51,7 @@ public class MigrationTests
     public async Task A_move_that_does_not_verify_is_dropped()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var other = IdentityService.Derive(New[0], New[1], New[2]);
         var card = new ContactCard
         {
@@ -84,9 +78,7 @@ public class MigrationTests
     public async Task The_profile_switches_to_the_new_identity()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         await a.SendAsync(Net.With(a, b), "before the move");
         await a.CreateGroupAsync("friends", ["bob"]);
 
@@ -108,11 +100,7 @@ public class MigrationTests
     public async Task Roles_are_handed_over_and_the_revocation_key_announced_once()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        var c = await net.ClientAsync("cat");
-        await Net.BefriendAsync(a, b);
-        await Net.BefriendAsync(a, c);
+        var (a, b, c) = await net.TrioAsync();
         var g1 = await a.CreateGroupAsync("one", ["bob", "cat"]);
         var g2 = await a.CreateGroupAsync("two", ["bob"]);
         await Net.Until(() => b.Groups.Store.Invites.Count == 2 && c.Groups.Store.Invites.Count == 1);

@@ -62,6 +62,23 @@ public sealed class Net : IAsyncDisposable
         await Until(() => a.FindContact(b.Identity!.DiscoveryId) is not null && b.FindContact(a.Identity!.DiscoveryId) is not null);
     }
 
+    /// <summary>Ann and Bob, contacts of each other.</summary>
+    public async Task<(WelroRoClient Ann, WelroRoClient Bob)> PairAsync()
+    {
+        var (a, b) = (await ClientAsync("ann"), await ClientAsync("bob"));
+        await BefriendAsync(a, b);
+        return (a, b);
+    }
+
+    /// <summary>Ann, and Bob and Cat who are her contacts but not each other's.</summary>
+    public async Task<(WelroRoClient Ann, WelroRoClient Bob, WelroRoClient Cat)> TrioAsync()
+    {
+        var (a, b) = await PairAsync();
+        var c = await ClientAsync("cat");
+        await BefriendAsync(a, c);
+        return (a, b, c);
+    }
+
     public static Conversation With(WelroRoClient me, WelroRoClient other) => me.ContactConversation(other.Identity!.DiscoveryId);
 
     public static async Task Until(Func<bool> condition, int seconds = 30)

@@ -114,9 +114,7 @@ public class RelayTests
     public async Task Flags_presence_and_push_go_through_the_relay()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         string aId = a.Identity!.DiscoveryId, bId = b.Identity!.DiscoveryId;
 
         Assert.True(Assert.Single(await a.SetWaitingAsync("bob")).Ok);

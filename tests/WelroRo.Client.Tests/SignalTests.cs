@@ -45,9 +45,7 @@ public class SignalTests
     public async Task Typing_is_told_at_most_once_per_period_and_only_when_allowed()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var typing = new List<(Conversation, string)>();
         b.Typing += (c, who) => { lock (typing) typing.Add((c, who)); };
 
@@ -74,9 +72,7 @@ public class SignalTests
     public async Task Read_marks_advance_here_and_at_the_contact()
     {
         await using var net = await Net.StartAsync();
-        var a = await net.ClientAsync("ann");
-        var b = await net.ClientAsync("bob");
-        await Net.BefriendAsync(a, b);
+        var (a, b) = await net.PairAsync();
         var toB = Net.With(a, b);
         var toA = Net.With(b, a);
         await a.SendAsync(toB, "one");
