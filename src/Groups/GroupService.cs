@@ -58,9 +58,11 @@ public class GroupService(
         : store.All.SelectMany(g => g.State.Members).FirstOrDefault(m => m.DiscoveryId == id);
 
     /// <summary>The sequence number of one's own post at this time, or 0.</summary>
-    public long SeqOf(string groupId, string author, long ts) =>
-        author != identity.DiscoveryId ? 0
-            : store.Find(groupId)?.Log.FirstOrDefault(p => p.Ts == ts)?.Seq ?? 0;
+    public long SeqOf(string groupId, string author, long ts)
+    {
+        if (author != identity.DiscoveryId || store.Find(groupId) is not { } rec) return 0;
+        lock (_lock) return rec.Log.FirstOrDefault(p => p.Ts == ts)?.Seq ?? 0;
+    }
 
     /// <summary>A deleted post of one's own is kept out of what is sent again.</summary>
     public void Redact(string groupId, string author, long ts, long seq)
@@ -246,28 +248,31 @@ public class GroupService(
             switch (type)
             {
                 case TypeState:
-                    await OnStateAsync(from, JsonSerializer.Deserialize<GroupStateLetter>(payload)!);
+                    if (JsonSerializer.Deserialize<GroupStateLetter>(payload) is { } letter
+                        && JsonSerializer.Deserialize<GroupStateData>(letter.State) is { } state)
+                        OnState(from, state);
                     break;
                 case TypeProfile:
-                    OnProfile(from, JsonSerializer.Deserialize<GroupProfileLetter>(payload)!);
+                    if (JsonSerializer.Deserialize<GroupProfileLetter>(payload) is { } profile)
+                        OnProfile(from, profile);
                     break;
                 case TypeLeave:
-                    if (store.Find(JsonSerializer.Deserialize<GroupStateLetter>(payload)!.State) is { Active: true } rec
+                    if (JsonSerializer.Deserialize<GroupStateLetter>(payload) is { } leave
+                        && store.Find(leave.State) is { Active: true } rec
                         && rec.State.Moderators.Contains(identity.DiscoveryId)
                         && rec.State.Members.Any(m => m.DiscoveryId == from))
                         await ChangeAsync(rec, s => WithoutMember(s, from));
                     break;
             }
         }
-        catch (Exception e) when (e is JsonException or NullReferenceException or ArgumentException or ClientException)
+        catch (Exception e) when (e is JsonException or ClientException)
         {
             notify($"[!] Malformed '{type}' from {from} — ignored.");
         }
     }
 
-    private Task OnStateAsync(string from, GroupStateLetter letter)
+    private void OnState(string from, GroupStateData state)
     {
-        var state = JsonSerializer.Deserialize<GroupStateData>(letter.State)!;
         var me = identity.DiscoveryId;
         bool listsMe = state.Members.Any(m => m.DiscoveryId == me);
         var rec = store.Find(state.GroupId);
@@ -276,7 +281,7 @@ public class GroupService(
             // Only a moderator of the version held (or a provisioner of our relay) may replace it,
             // and only with a newer one.
             if (!(rec.State.Moderators.Contains(from) || isProvisioner(from)) || state.Version <= rec.State.Version)
-                return Task.CompletedTask;
+                return;
             lock (_lock)
             {
                 rec.State = state;
@@ -288,14 +293,14 @@ public class GroupService(
                 }
                 store.Save();
             }
-            return Task.CompletedTask;
+            return;
         }
         // A new group: an invitation, from a moderator who is listed with keys that match its id.
         var inviter = state.Members.FirstOrDefault(m => m.DiscoveryId == from);
         if (!listsMe || !(isProvisioner(from) || (inviter is not null && state.Moderators.Contains(from)
                                                   && GroupCrypto.MemberIdMatchesKeys(inviter))))
-            return Task.CompletedTask;
-        if (store.FindInvite(state.GroupId) is { Declined: true }) return Task.CompletedTask;
+            return;
+        if (store.FindInvite(state.GroupId) is { Declined: true }) return;
         if (RequireInvitationApproval)
         {
             store.AddInvite(new PendingGroupInvite { GroupId = state.GroupId, From = from, State = state });
@@ -303,7 +308,6 @@ public class GroupService(
             notify($"[+] {who} invited you to the group '{state.Name}'.");
         }
         else Join(state);
-        return Task.CompletedTask;
     }
 
     private void OnProfile(string from, GroupProfileLetter letter)
@@ -407,8 +411,7 @@ public class GroupService(
     public async Task SyncAllAsync()
     {
         foreach (var rec in store.All.Where(g => g.Active))
-            foreach (var m in rec.State.Members.Where(m => m.DiscoveryId != identity.DiscoveryId
-                                                           && rec.Delivered.GetValueOrDefault(m.DiscoveryId) < (rec.Log.LastOrDefault()?.Seq ?? 0)))
+            foreach (var m in rec.State.Members.Where(m => m.DiscoveryId != identity.DiscoveryId).ToList())
                 await CatchUpAsync(rec, m);
     }
 

@@ -215,7 +215,7 @@ public sealed class RelayServer : IAsyncDisposable
                 return Register(conn, msg);
             case "register_proof":
             {
-                if (conn.Nonce is null || conn.ClaimedId is null || Str(msg, "signature") is not { } sig)
+                if (conn.Nonce is null || conn.ClaimedId is null || conn.SignKey is null || Str(msg, "signature") is not { } sig)
                     return Error("no challenge pending");
                 var challenge = Encoding.UTF8.GetBytes($"welroro-register-v1|{conn.Nonce}|{conn.ClaimedId}");
                 var signature = Convert.FromBase64String(sig);
@@ -242,7 +242,7 @@ public sealed class RelayServer : IAsyncDisposable
                 {
                     try
                     {
-                        await SendAsync(c, new JsonObject { ["type"] = "message", ["envelope"] = envelope.DeepClone() });
+                        await SendAsync(c, new JsonObject { ["type"] = "message", ["envelope"] = envelope!.DeepClone() });
                         delivered = true;
                     }
                     catch (Exception e) when (e is WebSocketException or ObjectDisposedException) { }
