@@ -497,12 +497,8 @@ public sealed partial class WelroRoClient
         var old = _confirmedContacts.FindById(oldId);
         var card = notice.NewCard;
         if (!string.IsNullOrEmpty(card.RevocationPublicKey)) _pins.TryPin(card.DiscoveryId, card.RevocationPublicKey);
-        var fresh = new Contact
-        {
-            DiscoveryId = card.DiscoveryId, Nickname = card.Nickname, Photo = card.Photo, Description = card.Description,
-            EncryptionPublicKey = card.EncryptionPublicKey, SigningPublicKey = card.SigningPublicKey,
-            Servers = card.Servers, ConfirmedAt = DateTime.UtcNow, LocalName = old?.LocalName,
-        };
+        var fresh = ContactExchangeService.CardToContact(card);
+        fresh.LocalName = old?.LocalName;
         _confirmedContacts.Upsert(fresh);
         if (old is not null)
         {

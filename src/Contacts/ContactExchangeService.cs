@@ -511,7 +511,7 @@ public class ContactExchangeService
     }
 
     /// <summary>Maps a card's fields to a contact record; pinning is left to <see cref="ToContact"/>.</summary>
-    private static Contact CardToContact(ContactCard card)
+    internal static Contact CardToContact(ContactCard card)
     {
         return new Contact
         {

@@ -33,7 +33,6 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
         public string? Invitation;
         public (string Name, string Note)? AccessRequest;
         public string? Refusal;
-        public bool Connected;
         public bool WasConnected;
         public DateTime LastAttempt = DateTime.MinValue;
         public readonly SemaphoreSlim Gate = new(1, 1);
@@ -290,7 +289,7 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
             {
                 link.Client = client;
                 link.Refusal = null;
-                link.Connected = link.WasConnected = true;
+                link.WasConnected = true;
             }
             return true;
         }
@@ -301,8 +300,8 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
     {
         lock (link)
         {
-            if (link.Client != client || !link.Connected) return;
-            link.Connected = false;
+            // A client that never registered, or was let go, is not this link's connection.
+            if (link.Client != client) return;
         }
         OnDisconnected?.Invoke(link.Url);
     }
