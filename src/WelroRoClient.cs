@@ -147,8 +147,8 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
             throw new ClientException(
                 $"Picture too large ({bytes.Length / 1024} KiB, max 100). Resize it first.",
                 "profile_picture_big", bytes.Length / 1024, 100);
-        // The type is judged from the content, so a renamed file does not get through.
-        var mime = AttachmentService.DetectMime(path, path);
+        // The type is judged from the content alone (no name is given), so a renamed file does not get through.
+        var mime = AttachmentService.DetectMime(path, "");
         if (mime is not ("image/jpeg" or "image/png" or "image/webp"))
             throw new ClientException($"Not a JPEG/PNG/WebP picture (looks like {mime}).", "profile_picture_type", mime);
         return Convert.ToBase64String(bytes);

@@ -352,6 +352,6 @@ public class BackupService(byte[] encryptionPrivateKey, ContactStore contacts, C
     {
         Ref = r.Ref, ContactId = r.ContactId, Direction = r.Direction, Name = r.Name, Mime = r.Mime,
         Size = r.Size, Root = r.Root, Chunks = r.Chunks, State = r.State, Path = null,
-        LastActivityAt = r.LastActivityAt,
+        LastActivityAt = r.LastActivityAt, GroupId = r.GroupId, FromMyDevice = r.FromMyDevice,
     };
 }

@@ -129,7 +129,11 @@ public class GroupService(
         if (!s.Moderators.Contains(successorId)) s.Moderators.Add(successorId);
     });
 
-    public Task DemoteAsync(GroupRecord rec, string memberId) => ChangeAsync(rec, s => s.Moderators.Remove(memberId));
+    public Task DemoteAsync(GroupRecord rec, string memberId) => ChangeAsync(rec, s =>
+    {
+        s.Moderators.Remove(memberId);
+        KeepAModerator(s, memberId);
+    });
 
     /// <summary>Takes a member out of the group (one that moved to a new identity).</summary>
     internal Task ExcludeAsync(GroupRecord rec, string memberId) => ChangeAsync(rec, s => WithoutMember(s, memberId));
@@ -154,8 +158,22 @@ public class GroupService(
     {
         s.Members.RemoveAll(m => m.DiscoveryId == id);
         s.Moderators.Remove(id);
-        // A group is never left without a moderator while it has members.
-        if (s.Moderators.Count == 0 && s.Members.Count > 0) s.Moderators.Add(s.Members[0].DiscoveryId);
+        KeepAModerator(s, id);
+    }
+
+    /// <summary>A group is never left without a moderator while it has members: the first other than the one stepping down.</summary>
+    private static void KeepAModerator(GroupStateData s, string steppingDown)
+    {
+        if (s.Moderators.Count == 0 && s.Members.Count > 0)
+            s.Moderators.Add((s.Members.FirstOrDefault(m => m.DiscoveryId != steppingDown) ?? s.Members[0]).DiscoveryId);
+    }
+
+    /// <summary>A member new to the state counts as having every post already in one's log: only later ones reach them.</summary>
+    private static void MarkNewcomers(GroupRecord rec, GroupStateData next)
+    {
+        var last = rec.Log.LastOrDefault()?.Seq ?? 0;
+        foreach (var m in next.Members.Where(m => rec.State.Members.All(o => o.DiscoveryId != m.DiscoveryId)))
+            rec.Delivered[m.DiscoveryId] = last;
     }
 
     /// <summary>Joins a group one was invited to.</summary>
@@ -186,6 +204,7 @@ public class GroupService(
                 store.Add(rec = new GroupRecord { GroupId = state.GroupId, Name = state.Name, State = state });
             else
             {
+                MarkNewcomers(rec, state);
                 rec.State = state;
                 rec.Name = state.Name;
                 rec.Active = true;
@@ -208,6 +227,7 @@ public class GroupService(
             change(next);
             next.Version = rec.State.Version + 1;
             to = rec.State.Members.Concat(next.Members).DistinctBy(m => m.DiscoveryId).ToList();
+            MarkNewcomers(rec, next);
             rec.State = next;
             rec.Name = next.Name;
             store.Save();
@@ -284,6 +304,7 @@ public class GroupService(
                 return;
             lock (_lock)
             {
+                MarkNewcomers(rec, state);
                 rec.State = state;
                 rec.Name = state.Name;
                 if (!listsMe && rec.Active)

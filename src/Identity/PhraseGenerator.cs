@@ -41,7 +41,7 @@ public sealed class PhraseGenerator
             throw new ArgumentException("The text is too short to draw phrases from.", nameof(corpus));
 
         // The most frequent words of four to nine letters, ties in ordinal order.
-        _dictionary = Regex.Matches(corpus.ToLower(System.Globalization.CultureInfo.InvariantCulture), @"\p{L}{4,9}")
+        _dictionary = Regex.Matches(corpus.ToLower(System.Globalization.CultureInfo.InvariantCulture), @"(?<!\p{L})\p{L}{4,9}(?!\p{L})")
             .Select(m => m.Value).GroupBy(w => w)
             .OrderByDescending(g => g.Count()).ThenBy(g => g.Key, StringComparer.Ordinal)
             .Take(DictionarySize).Select(g => g.Key).ToArray();

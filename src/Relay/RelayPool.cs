@@ -42,6 +42,7 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
     private readonly HashSet<string> _seen = [];
     private readonly Queue<string> _seenOrder = new();
     private PushTokenInfo? _push;
+    private bool _disposed;
 
     public event Action<Envelope>? OnMessage;
     public event Action<Envelope>? OnDuplicate;
@@ -255,6 +256,8 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
         try
         {
             if (link.Client?.IsConnected == true) return true;
+            // A disposed pool connects to nothing.
+            if (_disposed) return false;
             if (link.Client is { } old)
             {
                 link.Client = null;
@@ -285,13 +288,19 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
                 await client.DisposeAsync();
                 return false;
             }
+            bool disposed;
             lock (link)
             {
-                link.Client = client;
-                link.Refusal = null;
-                link.WasConnected = true;
+                disposed = _disposed;
+                if (!disposed)
+                {
+                    link.Client = client;
+                    link.Refusal = null;
+                    link.WasConnected = true;
+                }
             }
-            return true;
+            if (disposed) await client.DisposeAsync();
+            return !disposed;
         }
         finally { link.Gate.Release(); }
     }
@@ -331,14 +340,15 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
         List<Link> links;
         lock (_links)
         {
+            _disposed = true;
             links = [.. _links.Values];
             _links.Clear();
         }
         foreach (var link in links)
-            if (link.Client is { } client)
-            {
-                link.Client = null;
-                await client.DisposeAsync();
-            }
+        {
+            RelayClient? client;
+            lock (link) (client, link.Client) = (link.Client, null);
+            if (client is not null) await client.DisposeAsync();
+        }
     }
 }

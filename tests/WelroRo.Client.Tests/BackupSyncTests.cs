@@ -17,19 +17,20 @@ public class BackupSyncTests
         var file = Path.Combine(net.Dir("ann"), "note.txt");
         File.WriteAllText(file, "file content");
         await a.UploadAsync(Net.With(a, b), file);
-        await a.CreateGroupAsync("friends", ["bob", "cat"]);
+        var g = await a.CreateGroupAsync("friends", ["bob", "cat"]);
+        await a.UploadAsync(WelroRoClient.GroupConversation(g), file);
 
         var none = a.CreateBackup(net.Dir("none.enc"), AttachmentBackupMode.None);
-        Assert.Equal((2, 1, 2, 0, 1), (none.Contacts, none.Aliases, none.Messages, none.AttachmentFilesIncluded, none.AttachmentFilesLeftOut));
-        Assert.Equal(1, a.CreateBackup(net.Dir("recent.enc"), AttachmentBackupMode.Recent).AttachmentFilesIncluded);
+        Assert.Equal((2, 1, 3, 0, 2), (none.Contacts, none.Aliases, none.Messages, none.AttachmentFilesIncluded, none.AttachmentFilesLeftOut));
+        Assert.Equal(2, a.CreateBackup(net.Dir("recent.enc"), AttachmentBackupMode.Recent).AttachmentFilesIncluded);
         var all = a.CreateBackup(net.Dir("all.enc"), AttachmentBackupMode.All);
-        Assert.Equal(1, all.AttachmentFilesIncluded);
+        Assert.Equal(2, all.AttachmentFilesIncluded);
         Assert.True(WelroRoClient.BackupMatchesPhrases(net.Dir("all.enc"), Net.Phrases("ann")[0], Net.Phrases("ann")[1], Net.Phrases("ann")[2]));
         Assert.False(WelroRoClient.BackupMatchesPhrases(net.Dir("all.enc"), Net.Phrases("bob")[0], Net.Phrases("bob")[1], Net.Phrases("bob")[2]));
 
         var fresh = await net.ClientAsync("ann-new", phrasesOf: "ann", connect: false);
         var restored = fresh.RestoreBackup(net.Dir("all.enc"), restoreProfile: true);
-        Assert.Equal((2, 1, 2, 1), (restored.Contacts, restored.Aliases, restored.Messages, restored.AttachmentFilesRestored));
+        Assert.Equal((2, 1, 3, 2), (restored.Contacts, restored.Aliases, restored.Messages, restored.AttachmentFilesRestored));
         Assert.Equal(b.Identity.DiscoveryId, fresh.FindContact("bobby")!.DiscoveryId);
         Assert.Equal(["remember me", "[file] note.txt (12 bytes, text/plain)"], fresh.GetHistory(fresh.ContactConversation("bob")).Select(l => l.Entry.Text));
         Assert.Equal("friends", fresh.ResolveGroup("friends").Name);
@@ -37,6 +38,7 @@ public class BackupSyncTests
         Assert.Equal("saved in the backup", fresh.Identity!.Description);
         var restoredFile = fresh.Attachments.Store.Find(fresh.GetHistory(fresh.ContactConversation("bob"))[1].Entry.Id)!;
         Assert.Equal("file content", File.ReadAllText(restoredFile.Path!));
+        Assert.Contains(fresh.Attachments.Store.All, r => r.GroupId == g.GroupId);
 
         Assert.Equal("backup_decrypt", Assert.Throws<ClientException>(() => b.RestoreBackup(net.Dir("all.enc"))).Code);
         var bytes = File.ReadAllBytes(net.Dir("all.enc"));

@@ -124,10 +124,10 @@ public class ContactTests
         byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10, 0, 0, 0, 13];
         File.WriteAllBytes(Path.Combine(dir, "me.bin"), png);
         File.WriteAllBytes(Path.Combine(dir, "big.png"), [.. png, .. new byte[102400]]);
-        File.WriteAllText(Path.Combine(dir, "note.txt"), "not a picture");
+        File.WriteAllText(Path.Combine(dir, "fake.png"), "not a picture");
 
         Assert.Equal("profile_picture_big", Assert.Throws<ClientException>(() => a.SetPhoto(Path.Combine(dir, "big.png"))).Code);
-        Assert.Equal("profile_picture_type", Assert.Throws<ClientException>(() => a.SetPhoto(Path.Combine(dir, "note.txt"))).Code);
+        Assert.Equal("profile_picture_type", Assert.Throws<ClientException>(() => a.SetPhoto(Path.Combine(dir, "fake.png"))).Code);
         Assert.Equal("profile_name_long", Assert.Throws<ClientException>(() => a.SetNickname(new string('n', 65))).Code);
         Assert.Equal(1, a.SetPhoto(Path.Combine(dir, "me.bin")));
         a.SetNickname("Annie");

@@ -94,10 +94,19 @@ public class GroupTests
         await using var _ = net;
         var d = await net.ClientAsync("dan");
         await Net.BefriendAsync(a, d);
+        await a.SendAsync(In(a, g), "before dan");
+        await b.SendAsync(In(b, g), "before dan");
+        await net.Forget(d);
         await a.AddGroupMemberAsync(g, "dan");
+        d = await net.ClientAsync("dan");
         await Net.Until(() => d.Groups.Store.Invites.Count == 1);
         await d.Groups.AcceptInviteAsync(g.GroupId);
-        await Net.Until(() => c.Groups.Members(c.ResolveGroup("friends")).Count == 4);
+        await Net.Until(() => c.Groups.Members(c.ResolveGroup("friends")).Count == 4 && b.Groups.Members(b.ResolveGroup("friends")).Count == 4);
+        // A newcomer gets only the posts made after it joined.
+        await a.SendAsync(In(a, g), "welcome dan");
+        await b.SendAsync(In(b, g), "welcome dan");
+        await Net.Until(() => d.MessageCount(In(d, g)) >= 2);
+        Assert.Equal(["welcome dan", "welcome dan"], d.GetHistory(In(d, g)).Select(l => l.Entry.Text));
 
         var picture = Path.Combine(net.Dir("ann"), "group.png");
         File.WriteAllBytes(picture, [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10]);

@@ -93,6 +93,8 @@ public class IdentityTests
         gz.Position = 0;
         Assert.Equal(generator.Dictionary, PhraseGenerator.FromGzip(gz).Dictionary);
         Assert.Throws<ArgumentException>(() => new PhraseGenerator("far too short"));
+        // A longer word is no word of the dictionary, nor is a piece of it.
+        Assert.DoesNotContain("abcdefghi", new PhraseGenerator(string.Concat(Enumerable.Repeat("abcdefghijkl ", 100)) + corpus).Dictionary);
 
         Assert.Equal(phrases, PhraseSheet.TryDecode(PhraseSheet.Encode(phrases)));
         Assert.Null(PhraseSheet.TryDecode("welroro-phrases-v1\none\ntwo"));

@@ -43,9 +43,10 @@ public class MessagingTests
         Assert.Equal(SendStatus.QueuedRecipientOffline, sent.Status);
         Assert.Equal("while you were away", Assert.Single(a.Outbox).Text);
 
-        var back = await net.ClientAsync("bob");
+        var back = await net.ClientAsync("bob", connect: false);
         var got = new List<ChatMessage>();
         back.MessageReceived += m => { lock (got) got.Add(m); };
+        await back.ConnectAsync();
         await Net.Until(() => got.Count == 1 && a.Outbox.Count == 0);
         Assert.Equal("while you were away", got[0].Text);
         Assert.Equal(1, back.MessageCount(Net.With(back, a)));

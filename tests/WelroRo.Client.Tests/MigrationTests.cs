@@ -124,5 +124,11 @@ public class MigrationTests
         await Net.Until(() => c.Groups.CurrentState(c.ResolveGroup("one")).Moderators.SequenceEqual([b.Identity.DiscoveryId]));
         Assert.Equal(b.Identity.DiscoveryId, c.Groups.CurrentState(c.ResolveGroup("one")).CreatedBy);
         Assert.Equal([g2.GroupId], a.RolesToHandOver().Select(h => h.Group.GroupId));
+
+        // Bob leaves, so Ann moderates "one" without having made it; when she steps down, Cat takes over.
+        await b.Groups.LeaveAsync(b.ResolveGroup("one"));
+        await Net.Until(() => a.RolesToHandOver().Any(h => h.Group.GroupId == g1.GroupId && !h.IsCreator));
+        await a.HandOverRolesAsync(new Dictionary<string, string>());
+        await Net.Until(() => c.Groups.CurrentState(c.ResolveGroup("one")).Moderators.SequenceEqual([c.Identity!.DiscoveryId]));
     }
 }

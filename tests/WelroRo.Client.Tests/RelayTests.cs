@@ -133,6 +133,8 @@ public class RelayTests
 
         Assert.True(await a.IsOnlineAsync("bob"));
         await net.Forget(b);
+        // A closed client connects to nothing again, whatever still asks it to.
+        Assert.False(await b.IsOnlineAsync("ann"));
         Assert.False(await a.IsOnlineAsync("bob"));
 
         await a.SetPushTokenAsync(new PushTokenInfo { Platform = "fcm", Token = "device-token-1" });
