@@ -492,8 +492,7 @@ public sealed partial class WelroRoClient
     /// </summary>
     public async Task<Contact> AcceptMigrationAsync(string oldId)
     {
-        var notice = Notices.FirstOrDefault(n => n.OldId == oldId && n.State == "pending")
-            ?? throw new ClientException("No pending migration notice for this contact.", "migrate_no_notice");
+        var notice = PendingNotice(oldId);
         var old = _confirmedContacts.FindById(oldId);
         var card = notice.NewCard;
         if (!string.IsNullOrEmpty(card.RevocationPublicKey)) _pins.TryPin(card.DiscoveryId, card.RevocationPublicKey);
@@ -519,11 +518,13 @@ public sealed partial class WelroRoClient
     /// <summary>Keeps things as they were: the notice is only marked declined.</summary>
     public void DeclineMigration(string oldId)
     {
-        var notice = Notices.FirstOrDefault(n => n.OldId == oldId && n.State == "pending")
-            ?? throw new ClientException("No pending migration notice for this contact.", "migrate_no_notice");
+        var notice = PendingNotice(oldId);
         notice.State = "declined";
         SaveNotices();
     }
+
+    private MigrationNotice PendingNotice(string oldId) => PendingMigrations.FirstOrDefault(n => n.OldId == oldId)
+        ?? throw new ClientException("No pending migration notice for this contact.", "migrate_no_notice");
 
     /// <summary>With <see cref="AutoExcludeMigrated"/>, the old id leaves the groups this user moderates.</summary>
     private async Task ExcludeMigratedAsync(string oldId)

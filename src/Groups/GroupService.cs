@@ -168,19 +168,26 @@ public class GroupService(
             s.Moderators.Add((s.Members.FirstOrDefault(m => m.DiscoveryId != steppingDown) ?? s.Members[0]).DiscoveryId);
     }
 
-    /// <summary>A member new to the state counts as having every post already in one's log: only later ones reach them.</summary>
-    private static void MarkNewcomers(GroupRecord rec, GroupStateData next)
+    /// <summary>
+    /// Takes a new version of the state. A member new to it counts as having every post already in
+    /// one's log: only later ones reach them.
+    /// </summary>
+    private static void Adopt(GroupRecord rec, GroupStateData next)
     {
         var last = rec.Log.LastOrDefault()?.Seq ?? 0;
         foreach (var m in next.Members.Where(m => rec.State.Members.All(o => o.DiscoveryId != m.DiscoveryId)))
             rec.Delivered[m.DiscoveryId] = last;
+        rec.State = next;
+        rec.Name = next.Name;
     }
+
+    private PendingGroupInvite InviteTo(string groupId) => store.FindInvite(groupId)
+        ?? throw new ClientException("No invitation to this group.", "group_no_invite");
 
     /// <summary>Joins a group one was invited to.</summary>
     public async Task<GroupRecord> AcceptInviteAsync(string groupId)
     {
-        var invite = store.FindInvite(groupId)
-            ?? throw new ClientException("No invitation to this group.", "group_no_invite");
+        var invite = InviteTo(groupId);
         store.RemoveInvite(groupId);
         var rec = Join(invite.State);
         await PublishMyProfileAsync(identity.Nickname ?? identity.DiscoveryId[..8], null, null, [groupId]);
@@ -189,8 +196,7 @@ public class GroupService(
 
     public void DeclineInvite(string groupId)
     {
-        var invite = store.FindInvite(groupId)
-            ?? throw new ClientException("No invitation to this group.", "group_no_invite");
+        var invite = InviteTo(groupId);
         invite.Declined = true;
         store.SaveInvites();
     }
@@ -204,9 +210,7 @@ public class GroupService(
                 store.Add(rec = new GroupRecord { GroupId = state.GroupId, Name = state.Name, State = state });
             else
             {
-                MarkNewcomers(rec, state);
-                rec.State = state;
-                rec.Name = state.Name;
+                Adopt(rec, state);
                 rec.Active = true;
                 store.Save();
             }
@@ -227,9 +231,7 @@ public class GroupService(
             change(next);
             next.Version = rec.State.Version + 1;
             to = rec.State.Members.Concat(next.Members).DistinctBy(m => m.DiscoveryId).ToList();
-            MarkNewcomers(rec, next);
-            rec.State = next;
-            rec.Name = next.Name;
+            Adopt(rec, next);
             store.Save();
         }
         await SendStateAsync(next, to);
@@ -304,9 +306,7 @@ public class GroupService(
                 return;
             lock (_lock)
             {
-                MarkNewcomers(rec, state);
-                rec.State = state;
-                rec.Name = state.Name;
+                Adopt(rec, state);
                 if (!listsMe && rec.Active)
                 {
                     rec.Active = false;
