@@ -428,7 +428,7 @@ public sealed partial class WelroRoClient
     }
 
     /// <summary>Id, посчитанный из новых ключей, должен совпасть с объявленным.</summary>
-    private static bool CardIdMatchesKeys(ContactCard c)
+    internal static bool CardIdMatchesKeys(ContactCard c)
     {
         try
         {

@@ -49,6 +49,13 @@ public sealed partial class WelroRoClient
         }
     }
 
+    /// <summary>The op a change letter carries, or null when its JSON is bad.</summary>
+    private static MessageOp? ReadOp(string payload)
+    {
+        try { return JsonSerializer.Deserialize<MessageOp>(payload); }
+        catch (JsonException) { return null; }
+    }
+
     // --- Reactions ---
 
     /// <summary>Reacts to message #index with an emoji; an empty one takes the reaction back.</summary>
@@ -73,9 +80,7 @@ public sealed partial class WelroRoClient
 
     private void ApplyRemoteReaction(Conversation c, string from, string payload, long ts)
     {
-        MessageOp? op;
-        try { op = JsonSerializer.Deserialize<MessageOp>(payload); }
-        catch (JsonException) { op = null; }
+        var op = ReadOp(payload);
         if (op is null || op.Target.Length == 0 || op.Emoji is null
             || new StringInfo(op.Emoji).LengthInTextElements > MaxEmojiTextElements)
         {
@@ -150,9 +155,7 @@ public sealed partial class WelroRoClient
 
     private void HandleReadReceipt(string from, string payload)
     {
-        MessageOp? op;
-        try { op = JsonSerializer.Deserialize<MessageOp>(payload); }
-        catch (JsonException) { return; }
+        var op = ReadOp(payload);
         // Only a message of ours that the contact holds can be the mark of what they read.
         if (op is null || AuthorOf(op.Target) != _identity.DiscoveryId || _history.Find(from, op.Target) is not { } read)
             return;

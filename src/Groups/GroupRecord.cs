@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using WelroRo.Client.Contacts;
 
@@ -92,14 +91,10 @@ public class GroupSuggestion
 
 public static class GroupCrypto
 {
-    /// <summary>Whether the member's id is the lower-case hex SHA-256 of its encryption key followed by its signing key.</summary>
-    public static bool MemberIdMatchesKeys(GroupMember m)
+    /// <summary>Whether the member's id is the hash of its keys, checked as a contact card's id is.</summary>
+    public static bool MemberIdMatchesKeys(GroupMember m) => WelroRoClient.CardIdMatchesKeys(new ContactCard
     {
-        try
-        {
-            var bundle = Convert.FromBase64String(m.EncryptionPublicKey).Concat(Convert.FromBase64String(m.SigningPublicKey)).ToArray();
-            return bundle.Length == 64 && Convert.ToHexString(SHA256.HashData(bundle)).ToLowerInvariant() == m.DiscoveryId;
-        }
-        catch (FormatException) { return false; }
-    }
+        DiscoveryId = m.DiscoveryId, Nickname = m.Nickname,
+        EncryptionPublicKey = m.EncryptionPublicKey, SigningPublicKey = m.SigningPublicKey,
+    });
 }

@@ -101,7 +101,7 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
         var link = GetOrAdd(Normalize(url));
         link.Own = true;
         if (invitation is not null) link.Invitation = invitation;
-        if (!IsConnected(link.Url)) await ConnectAsync(link);
+        await ConnectAsync(link);
     }
 
     public async Task RemoveOwnAsync(string url)
@@ -118,7 +118,7 @@ public sealed class RelayPool(string discoveryId, RegisterAuth auth) : IAsyncDis
     /// <summary>Asks a closed relay to let us in: the request goes with the next registration.</summary>
     public async Task RequestAccessAsync(string url, string name, string? note)
     {
-        var link = Find(url) ?? GetOrAdd(Normalize(url));
+        var link = GetOrAdd(Normalize(url));
         link.AccessRequest = (name, note ?? "");
         await ConnectAsync(link);
     }
