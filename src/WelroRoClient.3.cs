@@ -97,9 +97,8 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
             .Where(kv => !kv.Key.StartsWith("group:", StringComparison.Ordinal))
             .ToDictionary(kv => kv.Key, kv => kv.Value);
         // Conversations the new device has but this one no longer holds are listed for deletion
-        // there; group conversations are never listed, since they are filtered out of the local
-        // side.
-        part.Remove.AddRange(request.Have.Keys.Where(c => !mine.ContainsKey(c)));
+        // there; group conversations are never listed, since they are not synced this way.
+        part.Remove.AddRange(request.Have.Keys.Where(c => !mine.ContainsKey(c) && !c.StartsWith("group:", StringComparison.Ordinal)));
         foreach (var (conv, digest) in mine)
         {
             // A conversation the new device reports with the same digest is skipped entirely; any
@@ -110,7 +109,6 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
             var list = part.History[conv] = new();
             foreach (var e in _history.Get(conv))
             {
-                list.Add(e);
                 sent++;
                 // Size is estimated, not measured: text length plus 120 for the entry's fields,
                 // plus 300 more when an attachment record rides along. A 500-character message
@@ -119,6 +117,16 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
                 // Metadata of the attachment too, so the new device can
                 // complete it along with this message.
                 var att = _attachments.Store.Find(e.Id);
+                if (att != null) bytes += 300;
+                // Before adding an entry that would reach the cap, the current part is sent and
+                // the conversation restarts in a fresh list; the receiver's per-download replace
+                // rule keeps the earlier half from being deleted.
+                if (size + bytes >= SyncPartBytes)
+                {
+                    await Flush(false);
+                    list = part.History[conv] = new();
+                }
+                list.Add(e);
                 if (att != null)
                 {
                     // The copy is always marked Offered, whatever its local state, because the new
@@ -140,15 +148,6 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
                     // fetch content this device actually holds.
                     if (att.State == AttachmentState.Complete)
                         lock (_syncLock) _syncServed.Add(att.Ref);
-                    bytes += 300;
-                }
-                // Before adding an entry that would reach the cap, the current part is sent and
-                // the conversation restarts in a fresh list; the receiver's per-download replace
-                // rule keeps the earlier half from being deleted.
-                if (size + bytes >= SyncPartBytes && list.Count > 0)
-                {
-                    await Flush(false);
-                    list = part.History[conv] = new();
                 }
                 await Add(bytes);
             }

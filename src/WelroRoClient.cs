@@ -168,7 +168,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         nickname = nickname.Trim();
         if (nickname.Length > 64)
             throw new ClientException("Name too long (max 64 characters).", "profile_name_long");
-        return UpdateProfile(i => i.Nickname = nickname);
+        return UpdateProfile(i => i.Nickname = nickname.Length == 0 ? null : nickname);
     }
 
     /// <summary>Sets the free-text details. Empty removes them.</summary>

@@ -186,6 +186,7 @@ public class AttachmentService
         }
 
         var key = from + "|" + rec.Ref;
+        Queue<int> queue;
         // Invariant: a chunk is never queued twice in one delivery — what is already serving keeps serving, only the new ones go into the queue.
         lock (_lock)
         {
@@ -201,16 +202,17 @@ public class AttachmentService
             // The queue is created under the same lock that TryNext takes, so a request arriving
             // while the last chunk is dequeued either joins this queue or starts a fresh delivery,
             // never neither.
-            _serving[key] = new Queue<int>(ids);
+            _serving[key] = queue = new Queue<int>(ids);
         }
 
         // Fire and forget: an exception would otherwise go unobserved, so it is turned into a
-        // notice, and the finally frees the key so a later request can start a new delivery.
+        // notice, and the finally frees the key so a later request can start a new delivery; a
+        // queue that a later request already put there is its own and stays.
         _ = Task.Run(async () =>
         {
             try { await ServeAsync(from, rec, key, ids.Count); }
             catch (Exception e) { _notify($"[!] Serving '{rec.Name}' failed: {e.Message}"); }
-            finally { lock (_lock) _serving.Remove(key); }
+            finally { lock (_lock) if (_serving.GetValueOrDefault(key) == queue) _serving.Remove(key); }
         });
     }
 
@@ -603,7 +605,8 @@ public class AttachmentService
     /// <summary>A group file: each holder is asked for its planned, disjoint set of chunks; the supervision loop re-requests what stops coming, so one weak connection no longer decides whether the file arrives.</summary>
     private async Task<string> RequestSwarmAsync(AttachmentRecord rec, IReadOnlyList<string> holders)
     {
-        var sw = SwarmOf(rec.Ref);
+        Swarm sw;
+        lock (_lock) sw = SwarmOf(rec.Ref);
         var asked = 0;
         // A second pass hands the chunks of an unreachable holder to the others.
         for (var pass = 0; pass < 2; pass++)

@@ -70,9 +70,10 @@ public class AttachmentStore
     public void Save() { lock (_lock) _docs.Save(_records); }
 
     /// <summary>Made of the other person's devices, so it is sanitised: a hostile name like
-    /// "../../x" must never become a path outside the folder it was asked into.</summary>
+    /// "../../x" must never become a path outside the folder it was asked into, and a name of
+    /// dots only ("." or "..") is no name of the folder itself or of its parent.</summary>
     public static string SafeName(string s) =>
-        new(s.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ':' ? '_' : c).ToArray());
+        new(s.Select(c => Path.GetInvalidFileNameChars().Contains(c) || c == ':' || (c == '.' && s.All(d => d == '.')) ? '_' : c).ToArray());
 
     /// <summary>A received file's name, from the sender: only the last component, and never a path.</summary>
     public static string SanitizeFileName(string name)

@@ -280,8 +280,9 @@ public class ContactExchangeService
             var envelope = JsonSerializer.Deserialize<OtcEnvelope>(decrypted);
             if (envelope?.Type == "contact_ack")
             {
-                // Keep our OTC entry so we can decrypt their confirm message
-                _otcEntries.Add(new OtcEntry { Otc = pending.Otc, Flag = pending.TheirCard.Flag ?? "manual", CreatedAt = pending.CreatedAt });
+                // Keep their OTC so we can decrypt their confirm message. The code is theirs, not
+                // one we gave out, so its flag ("ack") is one no contact request is valid under.
+                _otcEntries.Add(new OtcEntry { Otc = pending.Otc, Flag = "ack", CreatedAt = pending.CreatedAt });
                 // Once acked, the request is no longer resent. Their confirm is then matched by
                 // trial decryption against the OTC entry added above.
                 _pendingContacts.Remove(pending.Id);

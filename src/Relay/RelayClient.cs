@@ -102,6 +102,9 @@ public class RelayClient : IAsyncDisposable
 
     private async Task ConnectCoreAsync(CancellationToken ct)
     {
+        // The previous socket, its token source and its receive loop are let go first, so a retry
+        // leaves no connection open and no old loop reads the new socket.
+        await DisposeAsync();
         _socket = new ClientWebSocket();
         _cts = new CancellationTokenSource();
         await _socket.ConnectAsync(new Uri(_wsUrl!), ct);

@@ -23,7 +23,11 @@ public sealed class PlainFileKeyCache : IKeyCache
 	public void Store(byte[] key)
 	{
 		Directory.CreateDirectory(_dir);
-		// The key is written as raw bytes with no encryption and replaces any earlier file.
-		File.WriteAllBytes(_path, key);
+		// The key is written as raw bytes with no encryption and replaces any earlier file; a new
+		// file is readable by its owner only, as the key opens the whole database.
+		var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+		if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+		using var file = new FileStream(_path, options);
+		file.Write(key);
 	}
 }

@@ -138,6 +138,9 @@ public class ContactTests
         await a.PublishProfileAsync();
         await Net.Until(() => updated is not null);
         Assert.Equal(("Annie", "hello there", Convert.ToBase64String(png)), (updated!.Nickname, updated.Description, updated.Photo));
+        // An empty name clears it: the card falls back to the start of the id.
+        a.SetNickname(" ");
+        Assert.Equal(a.Identity!.DiscoveryId[..8], ContactExchangeService.DeserializeCard(a.ExportCard("manual"))!.Nickname);
 
         // An update that brings other keys is rejected.
         var other = await net.ClientAsync("eve");

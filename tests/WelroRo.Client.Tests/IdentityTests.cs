@@ -18,6 +18,8 @@ public class IdentityTests
         var first = Client(dir);
         var id = first.CreateIdentity(P[0], P[1], P[2], "ida").DiscoveryId;
         await first.DisposeAsync();
+        // The cached key is readable by its owner only.
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(dir, "dbkey.bin")));
 
         var again = Client(dir);
         Assert.True(again.TryLoadIdentity());
