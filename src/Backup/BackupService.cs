@@ -199,13 +199,13 @@ public class BackupService(byte[] encryptionPrivateKey, ContactStore contacts, C
                         }
                         var recomputed = Convert.ToHexString(MerkleTree.ContentId(leaves, rec.Size)).ToLowerInvariant();
                         // Any mismatch deletes the just-written file and counts the record as
-                        // already complete, so a bad entry never leaves a Complete record pointing
-                        // at unverified bytes.
+                        // missing, so a bad entry never leaves a Complete record pointing at
+                        // unverified bytes, nor passes for a file already here.
                         if (recomputed != rec.Root)
                         {
                             // Forged or corrupt backup vector: drop the bytes.
                             File.Delete(dest);
-                            alreadyComplete++;
+                            missing++;
                             continue;
                         }
                         attachments.SaveLeaves(rec.Root, leaves);
