@@ -97,6 +97,8 @@ public sealed class RelayServer : IAsyncDisposable
 
     public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
 
+    public int Connections(string? id) => _conns.Keys.Count(c => c.Id == id);
+
     public async ValueTask DisposeAsync()
     {
         foreach (var c in _conns.Keys)
@@ -254,7 +256,7 @@ public sealed class RelayServer : IAsyncDisposable
                 };
             }
             case "is_online":
-                return new JsonObject { ["type"] = "online", ["online"] = _conns.Keys.Any(c => c.Id == Str(msg, "discovery_id")) };
+                return new JsonObject { ["type"] = "online", ["online"] = Connections(Str(msg, "discovery_id")) > 0 };
             case "push_register":
                 _push[conn.Id!] = new JsonObject
                     { ["platform"] = Str(msg, "platform"), ["token"] = Str(msg, "token"), ["gateway"] = Str(msg, "gateway") };

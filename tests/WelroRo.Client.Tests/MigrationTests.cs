@@ -121,7 +121,7 @@ public class MigrationTests
 
         var skipped = await a.HandOverRolesAsync(new Dictionary<string, string> { [g1.GroupId] = b.Identity!.DiscoveryId });
         Assert.Equal([g2.GroupId], skipped);
-        await Net.Until(() => c.Groups.CurrentState(c.ResolveGroup("one")).Moderators.SequenceEqual([b.Identity.DiscoveryId]));
+        await Net.Until(() => new[] { b, c }.All(x => x.Groups.CurrentState(x.ResolveGroup("one")).Moderators.SequenceEqual([b.Identity.DiscoveryId])));
         Assert.Equal(b.Identity.DiscoveryId, c.Groups.CurrentState(c.ResolveGroup("one")).CreatedBy);
         Assert.Equal([g2.GroupId], a.RolesToHandOver().Select(h => h.Group.GroupId));
 

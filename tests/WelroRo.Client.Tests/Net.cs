@@ -101,7 +101,11 @@ public sealed class Net : IAsyncDisposable
     public async Task Forget(WelroRoClient client)
     {
         _clients.Remove(client);
+        var id = client.Identity?.DiscoveryId;
+        int before = Relay.Connections(id);
         await client.DisposeAsync();
+        // The relay sees the socket go a moment later.
+        if (id is not null && before > 0) await Until(() => Relay.Connections(id) < before);
     }
 
     public async ValueTask DisposeAsync()

@@ -76,8 +76,8 @@ public class RelayTests
         var requests = JsonNode.Parse(await Http.GetStringAsync(net.Relay.Url + "/admin/requests"))!.AsArray();
         Assert.Equal("a friend of ann", Assert.Single(requests)!["note"]!.GetValue<string>());
         (await Http.PostAsync(net.Relay.Url + "/admin/grant/" + b.Identity!.DiscoveryId, null)).EnsureSuccessStatusCode();
-        await Net.Until(() => b.Servers[0].Connected);
-        Assert.Contains(net.Notices, n => n.StartsWith("bob: [+] The administrator of") && n.Contains("accepted your access request"));
+        await Net.Until(() => net.Notices.Any(n => n.StartsWith("bob: [+] The administrator of") && n.Contains("accepted your access request")));
+        Assert.True(b.Servers[0].Connected);
     }
 
     [Fact]
