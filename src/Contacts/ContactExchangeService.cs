@@ -443,7 +443,8 @@ public class ContactExchangeService
             Ts = DateTime.UtcNow.Ticks,
         };
 
-        // A send failure propagates, so TouchLastAttempt runs only after a successful send.
+        // An unreachable relay does not throw: the pool skips it and reports the outcome, so the
+        // attempt is recorded and a retry goes on to the next pending request.
         await _relay.SendAsync(_relay.Candidates(pc.TheirCard.Servers), envelope);
         _pendingContacts.TouchLastAttempt(pc.Id);
     }
