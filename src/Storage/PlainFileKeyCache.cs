@@ -23,11 +23,14 @@ public sealed class PlainFileKeyCache : IKeyCache
 	public void Store(byte[] key)
 	{
 		Directory.CreateDirectory(_dir);
-		// The key is written as raw bytes with no encryption and replaces any earlier file; a new
-		// file is readable by its owner only, as the key opens the whole database.
+		// The key is written as raw bytes with no encryption and replaces any earlier file; the
+		// file is readable by its owner only, as the key opens the whole database. A new file is
+		// created so, and one an earlier build left readable by others is narrowed before the key
+		// goes in.
 		var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
 		if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
 		using var file = new FileStream(_path, options);
+		if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(file.SafeFileHandle, options.UnixCreateMode!.Value);
 		file.Write(key);
 	}
 }

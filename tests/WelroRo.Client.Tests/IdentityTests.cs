@@ -19,14 +19,18 @@ public class IdentityTests
         var id = first.CreateIdentity(P[0], P[1], P[2], "ida").DiscoveryId;
         await first.DisposeAsync();
         // The cached key is readable by its owner only.
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(dir, "dbkey.bin")));
+        var keyFile = Path.Combine(dir, "dbkey.bin");
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(keyFile));
 
         var again = Client(dir);
         Assert.True(again.TryLoadIdentity());
         Assert.Equal(id, again.Identity!.DiscoveryId);
         Assert.Equal("ida", again.Identity.Nickname);
+        // A key file an earlier build left readable by others is narrowed when the key is stored again.
+        File.SetUnixFileMode(keyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.GroupRead | UnixFileMode.OtherRead);
         // The same phrases on the existing profile open it and keep the stored identity.
         Assert.Equal(id, again.CreateIdentity(P[0], P[1], P[2], "other name").DiscoveryId);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(keyFile));
         await again.DisposeAsync();
 
         // Other phrases derive another database key, which does not open the profile.
