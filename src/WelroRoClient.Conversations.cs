@@ -17,7 +17,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
 {
     // ── device-to-device synchronization ──
 
-    /// <summary>Aprobar: junta y envía el historial al otro aparato.</summary>
+    /// <summary>Approve: gathers the history and sends it to the other device.</summary>
     public async Task<int> ApproveDeviceSyncAsync(string requestId, string code)
     {
         var cancelled = false;
@@ -327,7 +327,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
     public Task AddGroupMemberAsync(GroupRecord rec, string contact)
         => _groups.AddMemberAsync(rec, ToGroupMember(RequireContact(contact)));
 
-    /// <summary>null file = quitar.</summary>
+    /// <summary>A null file removes the photo.</summary>
     public Task SetGroupPhotoAsync(GroupRecord rec, string? path)
         => path is null
             ? _groups.SetProfileAsync(rec, null, null, true)

@@ -230,7 +230,7 @@ public sealed partial class WelroRoClient
 
     public event Action<MigrationNotice>? MigrationRequested;
 
-    /// <summary>Принимать уведомления о переезде без спроса — авторежим.</summary>
+    /// <summary>Accept migration notices without asking: the automatic mode.</summary>
     public bool AutoAcceptMigration { get; set; }
 
     public string? PinnedRevocationKey(string discoveryId) => _pins.Find(discoveryId);
@@ -238,7 +238,7 @@ public sealed partial class WelroRoClient
     internal Task<bool> SendLetterForTestsAsync(string to, string type, string payload)
         => SendLetterOnceAsync(to, type, payload);
 
-    // ---- Переезд идентичности -------------------------------------------------------------
+    // ---- Identity migration ---------------------------------------------------------------
 
     internal static byte[] MovedSigned(string oldId, string newId, long ts)
         => System.Text.Encoding.UTF8.GetBytes($"WelroRo-moved-v1|{oldId}|{newId}|{ts}");
@@ -356,7 +356,7 @@ public sealed partial class WelroRoClient
         };
         var payload = System.Text.Json.JsonSerializer.Serialize(op);
 
-        // Адресаты — контакты и модераторы активных групп, без себя, по одному на id.
+        // Recipients: contacts and moderators of active groups, not ourselves, one per id.
         var recipients = new Dictionary<string, GroupMember>();
         // Contacts that already moved away are left out; their old id is no longer the place to
         // reach them.
@@ -417,7 +417,7 @@ public sealed partial class WelroRoClient
         _keyCache.Store(dbKey);
     }
 
-    // ---- уведомления о переезде: приём -----------------------------------------------------
+    // ---- migration notices: receiving ------------------------------------------------------
 
     private async Task HandleMovedSafeAsync(string from, string payload, bool fromContact)
     {
@@ -427,7 +427,7 @@ public sealed partial class WelroRoClient
         { RaiseNotice($"[!] Migration notice from {from} could not be processed: {ex.Message}"); }
     }
 
-    /// <summary>Id, посчитанный из новых ключей, должен совпасть с объявленным.</summary>
+    /// <summary>The id computed from the new keys must match the announced one.</summary>
     internal static bool CardIdMatchesKeys(ContactCard c)
     {
         try
