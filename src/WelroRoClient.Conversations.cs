@@ -605,14 +605,14 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
                 "contact_moved", contact.DisplayName);
         // A caller-supplied ts is kept so an attachment's offer and its history share one id.
         long sendTs = ts ?? NextTs();
-        string sealed_ = MessageCrypto.Encrypt(_identity.DiscoveryId, peer, type, text, sendTs,
+        string sealedMsg = MessageCrypto.Encrypt(_identity.DiscoveryId, peer, type, text, sendTs,
             Convert.FromBase64String(contact.EncryptionPublicKey), _identity.SigningPrivateKey);
         var env = new Envelope
         {
             From = _identity.DiscoveryId,
             To = peer,
             Crypto = RelayPool.Crypto.Post,
-            Msg = sealed_,
+            Msg = sealedMsg,
             Ts = sendTs,
             ReplyTo = replyToId
         };

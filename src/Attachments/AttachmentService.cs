@@ -264,31 +264,31 @@ public class AttachmentService
             // The cast to long comes before the multiply; 534 × 49152 fits an int anyway, but the
             // offset stays correct if MaxSize grows.
             file.Seek((long)id * ChunkSize, SeekOrigin.Begin);
-            var read2 = file.Read(buffer, 0, ChunkSize);
+            var bytesRead = file.Read(buffer, 0, ChunkSize);
             // The last chunk is short, so the leaf is hashed over the bytes actually read and not
             // over the whole buffer.
-            if (!MerkleTree.Leaf(buffer.AsSpan(0, read2)).AsSpan().SequenceEqual(leaves![id]))
+            if (!MerkleTree.Leaf(buffer.AsSpan(0, bytesRead)).AsSpan().SequenceEqual(leaves![id]))
             {
                 _notify($"[!] '{rec.Name}': local copy is corrupted at chunk {id} — not served.");
                 return ReadResult.Abort;      // the whole delivery is over, with a notice
             }
             // The buffer is reused for every chunk, so the data is copied out before it is
             // serialized.
-            data = buffer.AsSpan(0, read2).ToArray();
+            data = buffer.AsSpan(0, bytesRead).ToArray();
             proof = MerkleTree.Proof(leaves, id).Select(Convert.ToBase64String).ToList();
             return ReadResult.Ok;
         }
         var part = _store.ReadPart(rec.Ref, id);
-        var pproof = _store.ReadProof(rec.Ref, id);
+        var partProof = _store.ReadProof(rec.Ref, id);
         // Skip leaves the requester without this chunk; it asks again on a later pass.
-        if (part is null || pproof is null) return ReadResult.Skip;
+        if (part is null || partProof is null) return ReadResult.Skip;
         // The proof stored with a part is checked again before the part is served, so bytes
         // damaged on disk are never passed on.
         if (!MerkleTree.Verify(Convert.FromHexString(rec.Root), rec.Size, ChunkSize,
-                id, MerkleTree.Leaf(part), pproof))
+                id, MerkleTree.Leaf(part), partProof))
             return ReadResult.Skip;
         data = part;
-        proof = pproof.Select(Convert.ToBase64String).ToList();
+        proof = partProof.Select(Convert.ToBase64String).ToList();
         return ReadResult.Ok;
     }
 
@@ -447,13 +447,13 @@ public class AttachmentService
         // Group files go through the swarm, which makes its own per-holder requests.
         if (rec.GroupId is not null) return await RequestSwarmAsync(rec, holders);
 
-        var have2 = _store.PartIds(rec.Ref);
-        var missing = Enumerable.Range(0, rec.Chunks).Where(i => !have2.Contains(i)).ToList();
+        var partIds = _store.PartIds(rec.Ref);
+        var missing = Enumerable.Range(0, rec.Chunks).Where(i => !partIds.Contains(i)).ToList();
         if (missing.Count == 0) return "Nothing left to request.";
 
         // The first request asks for everything with a null list, which keeps the payload small; a
         // resumed download lists only the chunks it lacks.
-        var req = new AttachmentRequest { Ref = rec.Ref, Missing = have2.Count == 0 ? null : missing };   // Missing = null: "all chunks"
+        var req = new AttachmentRequest { Ref = rec.Ref, Missing = partIds.Count == 0 ? null : missing };   // Missing = null: "all chunks"
         return await _sendOnce(holders[0], "attachment_request", JsonSerializer.Serialize(req))
             ? $"Requested '{rec.Name}' ({missing.Count}/{rec.Chunks} chunk(s))."
             : "Sender is offline — WAITING flag set, the request is retried automatically.";

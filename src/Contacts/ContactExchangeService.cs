@@ -320,13 +320,13 @@ public class ContactExchangeService
         }
 
         var (matchedOtc, plaintext) = trialResult.Value;
-        var envelope_ = JsonSerializer.Deserialize<OtcEnvelope>(plaintext);
+        var otcEnvelope = JsonSerializer.Deserialize<OtcEnvelope>(plaintext);
 
-        if (envelope_?.Type == "contact_confirm" && envelope_.Payload is not null)
+        if (otcEnvelope?.Type == "contact_confirm" && otcEnvelope.Payload is not null)
         {
             // The sender confirmed our request — no ack to send back, just
             // finalize and tear down.
-            var confirmedCard = JsonSerializer.Deserialize<ContactCard>(envelope_.Payload);
+            var confirmedCard = JsonSerializer.Deserialize<ContactCard>(otcEnvelope.Payload);
             // The card's id must match the envelope sender.
             if (confirmedCard is null || confirmedCard.DiscoveryId != fromDiscoveryId)
             {
@@ -340,12 +340,12 @@ public class ContactExchangeService
             return;
         }
 
-        if (envelope_?.Type != "contact_request" || envelope_.Payload is null)
+        if (otcEnvelope?.Type != "contact_request" || otcEnvelope.Payload is null)
         {
             return;
         }
 
-        var requestCard = JsonSerializer.Deserialize<ContactCard>(envelope_.Payload);
+        var requestCard = JsonSerializer.Deserialize<ContactCard>(otcEnvelope.Payload);
         if (requestCard is null || requestCard.DiscoveryId != fromDiscoveryId)
         {
             return;

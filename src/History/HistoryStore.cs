@@ -446,10 +446,10 @@ public class HistoryStore
             var parms = new List<(string, object?)> { ("$n", BatchSize) };
             if (conversation is not null)
                 parms.Add(("$c", conversation));
-            if (cursor is { } cursor_)
+            if (cursor is { } position)
             {
-                parms.Add(("$t", cursor_.Ts));
-                parms.Add(("$i", cursor_.Id));
+                parms.Add(("$t", position.Ts));
+                parms.Add(("$i", position.Id));
             }
             // text <> '' skips rows whose body was cleared before the culture-aware match, which
             // runs in C# rather than in SQL.
