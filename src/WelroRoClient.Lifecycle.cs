@@ -357,7 +357,7 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
         text = text.Trim();
         // Queries shorter than two characters after trimming return an empty list without touching
         // the history.
-        if (text.Length < 2)
+        if (text.Length < MinSearchLength)
         {
             return [];
         }

@@ -624,7 +624,7 @@ public sealed partial class WelroRoClient : IAsyncDisposable, IGroupTransport
             {
                 From = _identity.DiscoveryId,
                 To = _identity.DiscoveryId,
-                Crypto = 1,
+                Crypto = RelayPool.Crypto.Post,
                 Msg = msg,
                 Ts = ts,
             };

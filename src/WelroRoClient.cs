@@ -224,8 +224,6 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
         {
             var payload = JsonSerializer.Serialize(_contactExchange.BuildCurrentCard());
             var ts = DateTime.UtcNow.Ticks;
-            // Crypto is always 1 for identity updates.
-            const byte crypto = 1;
             var cipher = MessageCrypto.Encrypt(
                 _identity.DiscoveryId, contact.DiscoveryId, "identity_update",
                 payload, ts,
@@ -235,7 +233,7 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
             {
                 From = _identity.DiscoveryId,
                 To = contact.DiscoveryId,
-                Crypto = crypto,
+                Crypto = RelayPool.Crypto.Post,
                 Msg = cipher,
                 Ts = ts,
             };

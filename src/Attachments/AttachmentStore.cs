@@ -142,7 +142,7 @@ public class AttachmentStore
         var all = File.ReadAllBytes(path);
         // An empty or ragged file is treated as absent, so a truncated tree is never used for
         // proofs.
-        if (all.Length == 0 || all.Length % 32 != 0) return null;
+        if (all.Length == 0 || all.Length % MerkleTree.HashSize != 0) return null;
         return Enumerable.Range(0, all.Length / MerkleTree.HashSize)
             .Select(i => all[(i * MerkleTree.HashSize)..((i + 1) * MerkleTree.HashSize)]).ToList();
     }

@@ -25,7 +25,7 @@ public static class MerkleTree
 
     private static byte[] Node(byte[] left, byte[] right)
     {
-        var input = new byte[1 + 32 + 32];
+        var input = new byte[1 + HashSize + HashSize];
         input[0] = 0x01;
         left.CopyTo(input, 1);
         right.CopyTo(input, 33);

@@ -24,7 +24,7 @@ public static class BackupCrypto
         var plain = Encoding.UTF8.GetBytes(json);
 
         // 12-byte nonce prepended to ciphertext+tag → [nonce | ct].
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(Primitives.NonceSize);
         var ct = Primitives.AeadEncrypt(key, nonce, null, plain);
 
         var blob = new byte[nonce.Length + ct.Length];
@@ -41,11 +41,11 @@ public static class BackupCrypto
             var key = DeriveKey(identityEncryptionPrivateKey);
             var data = Convert.FromBase64String(base64Ciphertext);
             // A blob needs more than the 12-byte nonce to contain any ciphertext.
-            if (data.Length <= 12)
+            if (data.Length <= Primitives.NonceSize)
                 return null;
 
-            var nonce = data[..12];
-            var ct = data[12..];
+            var nonce = data[..Primitives.NonceSize];
+            var ct = data[Primitives.NonceSize..];
             var plain = Primitives.AeadDecrypt(key, nonce, null, ct);
             return plain is null ? null : Encoding.UTF8.GetString(plain);
         }
@@ -102,7 +102,7 @@ public static class BackupCrypto
             // full block and no empty frame follows.
             bool isFinal = nextLen == 0;
 
-            var nonce = RandomNumberGenerator.GetBytes(12);
+            var nonce = RandomNumberGenerator.GetBytes(Primitives.NonceSize);
             var ct = Primitives.AeadEncrypt(key, nonce, BlockAd(index, isFinal), current, 0, currentLen);
             // The frame length is written little-endian, with BitConverter assumed to use host
             // byte order. A full 1 MiB block with a 16-byte tag gives a length of 1048592.
@@ -131,7 +131,7 @@ public static class BackupCrypto
                 return false;
 
             var lenBuf = new byte[4];
-            var nonce = new byte[12];
+            var nonce = new byte[Primitives.NonceSize];
             long index = 0;
             while (true)
             {
@@ -201,7 +201,7 @@ public static class BackupCrypto
         => HKDF.DeriveKey(
             HashAlgorithmName.SHA256,
             identityEncryptionPrivateKey,
-            outputLength: 32,
+            outputLength: Primitives.KeySize,
             salt: Encoding.UTF8.GetBytes(HkdfSalt),
             info: Encoding.UTF8.GetBytes(HkdfInfo));
 }

@@ -195,7 +195,7 @@ public class BackupService(byte[] encryptionPrivateKey, ContactStore contacts, C
                             // stream, so the hash covers exactly the bytes now on disk; the chunk
                             // size here must match the one used when the root was first computed,
                             // or every restored file fails the check.
-                            leaves = MerkleTree.LeavesOf(hashed, 49152);
+                            leaves = MerkleTree.LeavesOf(hashed, AttachmentService.ChunkSize);
                         }
                         var recomputed = Convert.ToHexString(MerkleTree.ContentId(leaves, rec.Size)).ToLowerInvariant();
                         // Any mismatch deletes the just-written file and counts the record as

@@ -438,7 +438,7 @@ public class ContactExchangeService
         {
             From = _identity.DiscoveryId,
             To = toId,
-            Crypto = 0,
+            Crypto = RelayPool.Crypto.Otc,
             Msg = pc.EncryptedOurCard,
             Ts = DateTime.UtcNow.Ticks,
         };
@@ -458,7 +458,7 @@ public class ContactExchangeService
         {
             From = _identity.DiscoveryId,
             To = theirCard.DiscoveryId,
-            Crypto = 0,
+            Crypto = RelayPool.Crypto.Otc,
             Msg = encrypted,
             Ts = DateTime.UtcNow.Ticks,
         };

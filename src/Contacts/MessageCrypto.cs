@@ -121,8 +121,8 @@ public static class MessageCrypto
         var (ephPriv, ephPub) = Primitives.X25519Generate();
         var shared = Primitives.X25519Agree(ephPriv, recipientEncPublicKey)
             ?? throw new CryptographicException("X25519 key agreement failed.");
-        var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, Encoding.UTF8.GetBytes(EcdhHkdfSalt), Encoding.UTF8.GetBytes(EcdhHkdfInfo));
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, Primitives.KeySize, Encoding.UTF8.GetBytes(EcdhHkdfSalt), Encoding.UTF8.GetBytes(EcdhHkdfInfo));
+        var nonce = RandomNumberGenerator.GetBytes(Primitives.NonceSize);
         var ct = Primitives.AeadEncrypt(key, nonce, null, Encoding.UTF8.GetBytes(plaintext));
 
         // The layout is eph_pub(32) || nonce(12) || ct+tag. For a 5-byte plaintext with a 16-byte
@@ -156,7 +156,7 @@ public static class MessageCrypto
             var shared = Primitives.X25519Agree(myEncPrivateKey, ephPub);
             if (shared is null) return null;
 
-            var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, 32, Encoding.UTF8.GetBytes(EcdhHkdfSalt), Encoding.UTF8.GetBytes(EcdhHkdfInfo));
+            var key = HKDF.DeriveKey(HashAlgorithmName.SHA256, shared, Primitives.KeySize, Encoding.UTF8.GetBytes(EcdhHkdfSalt), Encoding.UTF8.GetBytes(EcdhHkdfInfo));
             var plain = Primitives.AeadDecrypt(key, nonce, null, ct);
             return plain is null ? null : Encoding.UTF8.GetString(plain);
         }

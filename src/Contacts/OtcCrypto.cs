@@ -39,7 +39,7 @@ public static class OtcCrypto
         var key = DeriveOtcKey(otc);
         var plain = Encoding.UTF8.GetBytes(plaintext);
 
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(Primitives.NonceSize);
         var ciphertext = Primitives.AeadEncrypt(key, nonce, null, plain);
 
         var output = new byte[nonce.Length + ciphertext.Length];
@@ -57,10 +57,10 @@ public static class OtcCrypto
             var data = Convert.FromBase64String(base64Ciphertext);
             // A valid blob needs at least a 12-byte nonce plus some ciphertext. Data of 12 bytes
             // or less is rejected before slicing.
-            if (data.Length <= 12) return null;
+            if (data.Length <= Primitives.NonceSize) return null;
 
-            var nonce = data[..12];
-            var ct = data[12..];
+            var nonce = data[..Primitives.NonceSize];
+            var ct = data[Primitives.NonceSize..];
 
             var plain = Primitives.AeadDecrypt(key, nonce, null, ct);
             return plain is null ? null : Encoding.UTF8.GetString(plain);
@@ -87,5 +87,5 @@ public static class OtcCrypto
 
     /// <summary>HKDF-SHA256 salt: "WelroRo-OTC" — fixed domain separator.</summary>
     private static byte[] DeriveOtcKey(string otc)
-        => HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(otc), 32, Encoding.UTF8.GetBytes(HkdfSalt), Encoding.UTF8.GetBytes(HkdfInfo));
+        => HKDF.DeriveKey(HashAlgorithmName.SHA256, Encoding.UTF8.GetBytes(otc), Primitives.KeySize, Encoding.UTF8.GetBytes(HkdfSalt), Encoding.UTF8.GetBytes(HkdfInfo));
 }

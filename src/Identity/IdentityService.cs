@@ -48,8 +48,8 @@ public static class IdentityService
         var seed = MasterSeed(phrase1, phrase2, phrase3, cost ?? Current);
 
         var hkdfSalt = System.Text.Encoding.UTF8.GetBytes(HkdfSalt);
-        var encPrivate = HKDF.DeriveKey(HashAlgorithmName.SHA256, seed, 32, hkdfSalt, System.Text.Encoding.UTF8.GetBytes(HkdfInfoEnc));
-        var signPrivate = HKDF.DeriveKey(HashAlgorithmName.SHA256, seed, 32, hkdfSalt, System.Text.Encoding.UTF8.GetBytes(HkdfInfoSign));
+        var encPrivate = HKDF.DeriveKey(HashAlgorithmName.SHA256, seed, Primitives.KeySize, hkdfSalt, System.Text.Encoding.UTF8.GetBytes(HkdfInfoEnc));
+        var signPrivate = HKDF.DeriveKey(HashAlgorithmName.SHA256, seed, Primitives.KeySize, hkdfSalt, System.Text.Encoding.UTF8.GetBytes(HkdfInfoSign));
 
         var encPublic = Primitives.X25519PublicKey(encPrivate);
         var signPublic = Primitives.Ed25519PublicKey(signPrivate);
@@ -121,7 +121,7 @@ public static class IdentityService
 
     // The revocation key has its own HKDF info string, so it is separate from the signing key.
     private static byte[] RevocationSeed(byte[] masterSeed)
-        => HKDF.DeriveKey(HashAlgorithmName.SHA256, masterSeed, 32,
+        => HKDF.DeriveKey(HashAlgorithmName.SHA256, masterSeed, Primitives.KeySize,
             System.Text.Encoding.UTF8.GetBytes(HkdfSalt),
             System.Text.Encoding.UTF8.GetBytes(HkdfInfoRevocation));
 
@@ -138,7 +138,7 @@ public static class IdentityService
     /// the messaging key (own HKDF info string) but built on the same Argon2id seed.</summary>
     public static byte[] DeriveDatabaseKey(string phrase1, string phrase2, string phrase3)
         => HKDF.DeriveKey(HashAlgorithmName.SHA256,
-            MasterSeed(phrase1, phrase2, phrase3), 32,
+            MasterSeed(phrase1, phrase2, phrase3), Primitives.KeySize,
             System.Text.Encoding.UTF8.GetBytes(HkdfSalt),
             System.Text.Encoding.UTF8.GetBytes(HkdfInfoDatabase));
 
