@@ -15,7 +15,7 @@ namespace WelroRo.Client;
 /// Façade of the .NET client: thin (WebSocket + SQLite). The identity is
 /// derived locally from three phrases and stored in the profile.
 /// </summary>
-public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTransport, IAsyncDisposable
+public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
 {
     #region History operations: delete, delete file
 
@@ -533,7 +533,7 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
 
     /// <summary>When a typing indicator was last sent for each
     /// conversation.</summary>
-    private readonly System.Collections.Generic.Dictionary<string, DateTime> _typingSent = new();
+    private readonly Dictionary<string, DateTime> _typingSent = new();
     /// <summary>
     /// A new random device id is made for each client instance: 8 random bytes give 16 lowercase
     /// hex characters.
@@ -1006,12 +1006,11 @@ public sealed partial class WelroRoClient : WelroRo.Client.Groups.IGroupTranspor
         var banned = _groups.Bans(group);
         // The sender is placed first, other members after it, and we and banned members are left
         // out.
-        var holders = _groups.Members(group)
+        return _groups.Members(group)
             .Select(m => m.DiscoveryId)
             .Where(id => id != _identity!.DiscoveryId && !banned.Contains(id))
             .OrderBy(id => id == rec.ContactId ? 0 : 1)
             .ToList();
-        return holders;
     }
 
     private void HandleIncomingEnvelope(Envelope envelope)

@@ -116,7 +116,7 @@ public sealed partial class WelroRoClient : IAsyncDisposable, IGroupTransport
             QueueAck(envelope.From, envelope.Ts);
         }
 
-        if (WelroRo.Client.Groups.GroupService.IsGroupLetter(type))
+        if (GroupService.IsGroupLetter(type))
         {
             // Own devices receive copies and skip the protocol dispatch.
             if (!ownDevice)
@@ -569,11 +569,10 @@ public sealed partial class WelroRoClient : IAsyncDisposable, IGroupTransport
             Contacts = _confirmedContacts.All.ToDictionary(c => c.DiscoveryId, ContactDigest),
             Ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         };
-        bool sent;
         // The request is stored before it is sent, so a reply that comes back fast already finds
         // it pending; the message count is reset for the new round.
         lock (_syncLock) { _syncOut = (request, DateTime.UtcNow, false); DeviceSyncMessages = 0; }
-        sent = await SendToMyDevicesAsync(TypeSyncRequest, JsonSerializer.Serialize(request));
+        var sent = await SendToMyDevicesAsync(TypeSyncRequest, JsonSerializer.Serialize(request));
         lock (_syncLock)
         {
             // The sent flag is only set if no newer request has taken this one's place while the

@@ -18,10 +18,10 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
     /// <summary>The addressee's receipt: a JSON array of message ids received okay.</summary>
     private const string TypeAck = "ack";
 
-    /// <summary>A JSON <see cref="WelroRo.Client.Outbox.MessageOp"/>: replace the text of a sent message.</summary>
+    /// <summary>A JSON <see cref="MessageOp"/>: replace the text of a sent message.</summary>
     private const string TypeEdit = "message_edit";
 
-    /// <summary>A JSON <see cref="WelroRo.Client.Outbox.MessageOp"/>: "delete for everyone".</summary>
+    /// <summary>A JSON <see cref="MessageOp"/>: "delete for everyone".</summary>
     private const string TypeRetract = "message_retract";
 
     private const string TypeFileRetract = "attachment_retract";

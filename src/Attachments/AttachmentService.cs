@@ -761,7 +761,7 @@ public class AttachmentService
             catch (FormatException) { return; }   // malformed chunk: dropped
             // Only the last chunk may be short: with 100,000 bytes, chunk 2 must be 100,000 − 2 ×
             // 49,152 = 1,696 bytes.
-            var expectedLen = (long)c.ChunkId == rec.Chunks - 1
+            var expectedLen = c.ChunkId == rec.Chunks - 1
                 ? rec.Size - (rec.Chunks - 1) * (long)ChunkSize : ChunkSize;
             if (data.Length != expectedLen) return;   // wrong length: dropped
 

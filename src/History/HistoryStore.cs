@@ -310,7 +310,7 @@ public class HistoryStore
     /// pass, grouped by conversation.</summary>
     public IReadOnlyDictionary<string, IReadOnlyList<HistoryEntry>> AllEntries =>
         _db.Query($"SELECT conv, {Columns} FROM messages WHERE state <> 1 ORDER BY conv, ts, id",
-                r => ((string)r.GetString(0), Map(r, 1)))
+                r => (r.GetString(0), Map(r, 1)))
             .GroupBy(x => x.Item1)
             .ToDictionary(g => g.Key, g => (IReadOnlyList<HistoryEntry>)g.Select(x => x.Item2).ToList());
 

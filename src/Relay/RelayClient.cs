@@ -72,13 +72,12 @@ public class RelayClient : IAsyncDisposable
         // A name the server cannot bind to its own keys is one its opener never
         // tried to talk to either - the wire type lets any peer set it, so this is
         // where it is kept away from the candidate chain.
-        var kept = named
+        // The result can be empty if no entry passes the check, and ids are lower-cased so later
+        // comparisons are case-insensitive.
+        return named
             .Where(x => Groups.GroupCrypto.MemberIdMatchesKeys(new Groups.GroupMember { DiscoveryId = x.Id, Nickname = "", EncryptionPublicKey = x.EncKey, SigningPublicKey = x.SignKey }))
             .Select(x => new ProvisionerInfo { Id = x.Id.ToLowerInvariant(), EncKey = x.EncKey, SignKey = x.SignKey })
             .ToList();
-        // The result can be empty if no entry passes the check, and ids are lower-cased so later
-        // comparisons are case-insensitive.
-        return kept;
     }
     public string? HttpToken { get; private set; }
     public Exception? LastError { get; private set; }
