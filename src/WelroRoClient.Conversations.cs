@@ -43,9 +43,9 @@ public sealed partial class WelroRoClient : IGroupTransport, IAsyncDisposable
             {
                 // Wrong attempts are counted per request id: the first miss leaves 2, the third
                 // leaves 0 and cancels.
-                int w = _syncWrong.GetValueOrDefault(requestId) + 1;
-                _syncWrong[requestId] = w;
-                left = 3 - w;
+                int wrong = _syncWrong.GetValueOrDefault(requestId) + 1;
+                _syncWrong[requestId] = wrong;
+                left = SyncCodeTries - wrong;
                 if (left <= 0)
                 {
                     _syncIn.RemoveAll(x => x.Request.Id == requestId);
