@@ -87,7 +87,7 @@ public sealed partial class WelroRoClient : IAsyncDisposable, IGroupTransport
             }
         }
 
-        (string Type, string Payload, string? OriginalDiscoveryId, bool SignatureValid)? content =
+        var content =
             MessageCrypto.TryDecrypt(envelope.From, envelope.To, envelope.Msg,
                                      envelope.Ts, _identity.EncryptionPrivateKey, signKey);
         if (content is null)
